@@ -375,6 +375,7 @@ public class MeshProcessor
         {
             return false;
         }
+        loops = MatchLoopCounts(dmesh, loops);
 
         EdgeLoop loopA = loops.Loops[0];
         EdgeLoop loopB = loops.Loops[1];
@@ -689,6 +690,23 @@ public class MeshProcessor
         }
         return normal.Normalized;
     }
+    /// <summary>
+    /// The bridge pairs the two rims vertex by vertex, so the longest edges of the smaller rim
+    /// are split until both rims have the same vertex count.
+    /// </summary>
+    private static MeshBoundaryLoops MatchLoopCounts(DMesh3 dmesh, MeshBoundaryLoops loops)
+    {
+        while (loops.Loops[0].VertexCount != loops.Loops[1].VertexCount)
+        {
+            int[] small = loops.Loops[0].VertexCount < loops.Loops[1].VertexCount ? loops.Loops[0].Vertices : loops.Loops[1].Vertices;
+            int n = small.Length;
+            int i = Enumerable.Range(0, n).OrderByDescending(k => dmesh.GetVertex(small[k]).Distance(dmesh.GetVertex(small[(k + 1) % n]))).First();
+            dmesh.SplitEdge(dmesh.FindEdge(small[i], small[(i + 1) % n]), out _, 0.5);
+            loops = new MeshBoundaryLoops(dmesh, autoCompute: true);
+        }
+        return loops;
+    }
+
     public bool BridgeMainMeshPart(DMesh3 dmesh)
     {
         var loops = new MeshBoundaryLoops(dmesh, autoCompute: true);
@@ -696,6 +714,7 @@ public class MeshProcessor
         {
             return false;
         }
+        loops = MatchLoopCounts(dmesh, loops);
 
         EdgeLoop loopA = loops.Loops[0];
         EdgeLoop loopB = loops.Loops[1];
