@@ -319,6 +319,13 @@ namespace g4
             return false;
         }
 
+        /// <summary>True when the loop's first edge runs the way it does in its own triangle.</summary>
+        internal bool LoopRunsWithBoundary(int[] loop)
+        {
+            int e = FindEdge(loop[0], loop[1]);
+            return e == InvalidID || EdgeRunsForward(edgeT[e].a, loop[0], loop[1]);
+        }
+
         /// <summary>The number of edge-connected fans of triangles around vertex v.</summary>
         internal int CountFans(int v)
         {

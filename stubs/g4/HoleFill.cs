@@ -19,6 +19,7 @@ namespace g4
         {
             int[] vs = Loop.Vertices;
             if (vs.Length < 3) return false;
+            if (!Mesh.LoopRunsWithBoundary(vs)) vs = vs.Reverse().ToArray();
             Vector3d c = Vector3d.Zero;
             foreach (int v in vs) c += Mesh.GetVertex(v);
             int center = Mesh.AppendVertex(c / vs.Length);
@@ -44,10 +45,11 @@ namespace gs
 
         public bool Apply()
         {
-            // The fill runs against the loop, so reverse it and ear-clip counter-clockwise about
-            // its Newell normal.
-            var poly = FillLoop.Vertices.Reverse().ToList();
+            // The fill runs against the boundary, so reverse a loop that runs with it, then
+            // ear-clip counter-clockwise about the Newell normal.
+            var poly = FillLoop.Vertices.ToList();
             if (poly.Count < 3) return false;
+            if (Mesh.LoopRunsWithBoundary(FillLoop.Vertices)) poly.Reverse();
             var pts = poly.Select(Mesh.GetVertex).ToList();
             Vector3d n = Vector3d.Zero;
             for (int i = 0; i < pts.Count; i++)
