@@ -99,11 +99,11 @@ public class CleanBaseBuilder
         if (opt.UseBevel)
         {
             // The bevel is offset from the inner outline, not the rim, and then sits BevelHeight
-            // above the bottom.
+            // below the bottom.
             var bevelUV = ClipperOffset2D(innerUV, opt.BevelOffset, segs);
             bevelUV = EnsureCCW2D(bevelUV);
             bevelLoop = bevelUV.Select(uv =>
-                (Vector3d)plane.FromPlaneUV((Vector2f)uv) - normal * (totalDepth - opt.BevelHeight)).ToList();
+                (Vector3d)plane.FromPlaneUV((Vector2f)uv) - normal * (totalDepth + opt.BevelHeight)).ToList();
         }
 
         // ------------ Build a temporary mesh for the base only ------------

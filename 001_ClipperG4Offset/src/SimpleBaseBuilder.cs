@@ -44,7 +44,7 @@ public class SimpleBaseBuilder
 
         public bool UseBevel = false;
         /// <summary>
-        /// This is a vertex-locked offset of the footprint. The bevel ring then sits Height -
+        /// This is a vertex-locked offset of the footprint. The bevel ring then sits Height +
         /// BevelHeight below the plane.
         /// </summary>
         public double BevelOffset = -1.0;
@@ -215,7 +215,7 @@ public class SimpleBaseBuilder
             // 建議：先都做一次 EnsureCCW2D(...)，避免方向混亂
             List<Vector2d> bevel2D = EnsureCCW2D(VertexLockedOffset2D(footprint2D, opt.BevelOffset));
             loopBevel3D = bevel2D
-                .Select(uv => (Vector3d)plane.FromPlaneUV((Vector2f)uv, 2) - normal * (opt.Height - opt.BevelHeight))
+                .Select(uv => (Vector3d)plane.FromPlaneUV((Vector2f)uv, 2) - normal * (opt.Height + opt.BevelHeight))
                 .ToList();
         }
 
@@ -296,13 +296,14 @@ public class SimpleBaseBuilder
         // The centroid is read before the cap is added, so it averages only the ring vertices.
         LastCapPlaneOrigin = ComputeRingCentroid(mesh, centroidRing);
 
-        // 凡涉及 restore 的條帶一律沿 normal 對齊
+        // top→restore 條帶沿 normal 對齊；restore → restoreLift 那一帶用一般條帶
         for (int i = 0; i < allLoops.Count - 1; i++)
         {
-            // In Build this covers both the top→restore band and the restore→lift band. Both are
-            // oriented against the plane normal instead of the ring centroid.
+            // This covers only the top→restore band, which lies in the plane and is oriented
+            // against the plane normal. The upright restore→lift band faces away from the ring
+            // centroid like the walls.
             bool touchesRestore =
-                idxRestore >= 0 && idxRestoreLift > idxRestore && i >= idxRestore && i < idxRestoreLift;
+                idxRestore >= 0 && idxRestoreLift > idxRestore && i >= idxRestore && i < idxRestoreLift - 1;
 
             if (touchesRestore)
             {
@@ -478,7 +479,7 @@ public class SimpleBaseBuilder
             // 建議：先都做一次 EnsureCCW2D(...)，避免方向混亂
             List<Vector2d> bevel2D = EnsureCCW2D(VertexLockedOffset2D(footprint2D, opt.BevelOffset));
             loopBevel3D = bevel2D
-                .Select(uv => (Vector3d)plane.FromPlaneUV((Vector2f)uv, 2) - normal * (opt.Height - opt.BevelHeight))
+                .Select(uv => (Vector3d)plane.FromPlaneUV((Vector2f)uv, 2) - normal * (opt.Height + opt.BevelHeight))
                 .ToList();
         }
 
@@ -829,11 +830,11 @@ public class SimpleBaseBuilder
             Vector2d dir_prev = (curr - prev).Normalized;
             Vector2d dir_next = (next - curr).Normalized;
 
-            // These are the left normals of the incoming and outgoing edges. The offset follows
-            // their averaged bisector at a fixed length, so at sharp corners the distance to the
-            // edges is less than the offset.
-            Vector2d n_prev = new Vector2d(-dir_prev.y, dir_prev.x);
-            Vector2d n_next = new Vector2d(-dir_next.y, dir_next.x);
+            // These are the right normals of the incoming and outgoing edges, outward on the CCW
+            // loop. The offset follows their averaged bisector at a fixed length, so at sharp
+            // corners the distance to the edges is less than the offset.
+            Vector2d n_prev = new Vector2d(dir_prev.y, -dir_prev.x);
+            Vector2d n_next = new Vector2d(dir_next.y, -dir_next.x);
 
             // At a 180° reversal the two normals cancel, and the bisector has no direction.
             Vector2d n_bisector = (n_prev + n_next).Normalized;

@@ -40,7 +40,7 @@ public class SimpleBaseBuilderV2
         // Bevel (extra ring below the bottom ring)
         public bool UseBevel = false;
         public double BevelOffset = -1.0;   // outward offset (use negative to push outward with our sign convention)
-        public double BevelHeight = 2.0;    // how far up before capping
+        public double BevelHeight = 2.0;    // how far below the bottom ring the bevel ring is capped
 
         // top-only 2D transform (applied to the top ring only)
         public double Top2DScale = 1.0;          // > 1.0 = larger top; < 1.0 = smaller top
@@ -148,7 +148,7 @@ public class SimpleBaseBuilderV2
             // BevelOffset pushes the ring outward.
             var off2d = EnsureCCW2D(VertexLockedOffset2D(poly2D, opt.BevelOffset));
             bevel3D = off2d
-                .Select(uv => (Vector3d)plane.FromPlaneUV((Vector2f)uv) - normal * (opt.Height - opt.BevelHeight))
+                .Select(uv => (Vector3d)plane.FromPlaneUV((Vector2f)uv) - normal * (opt.Height + opt.BevelHeight))
                 .ToList();
         }
 
@@ -318,7 +318,7 @@ public class SimpleBaseBuilderV2
         {
             var off2d = EnsureCCW2D(VertexLockedOffset2D(poly2D, opt.BevelOffset));
             bevel3D = off2d
-                .Select(uv => (Vector3d)plane.FromPlaneUV((Vector2f)uv) - normal * (opt.Height - opt.BevelHeight))
+                .Select(uv => (Vector3d)plane.FromPlaneUV((Vector2f)uv) - normal * (opt.Height + opt.BevelHeight))
                 .ToList();
         }
 

@@ -155,11 +155,11 @@ public class SimpleBaseBuilderV3
             var bevel2D = ApplyPolygonOffset(bottom2D, opt.BevelOffset, n);
             if (bevel2D != null && bevel2D.Count >= 3)
             {
-                // The bevel ring sits BevelHeight above the floor. It goes before the floor in the
+                // The bevel ring sits BevelHeight below the floor. It goes before the floor in the
                 // ring list, so the first band runs from the bevel up to the floor.
                 bevelPts = bevel2D
                     .Select(uv => (Vector3d)plane.FromPlaneUV((Vector2f)uv, 2) -
-                                  (normal * (opt.Height - opt.BevelHeight)))
+                                  (normal * (opt.Height + opt.BevelHeight)))
                     .ToList();
             }
         }

@@ -1,0 +1,48 @@
+using System;
+using g4;
+using Xunit;
+
+public class SimpleBaseBuilderTests
+{
+    static readonly Frame3f Plane = new Frame3f(new Vector3f(0, 0, 0), new Vector3f(0, 0, 1));
+
+    /// <summary>Small options (Height 6) with the one named option set so that it changes the base.</summary>
+    static SimpleBaseBuilder.Options Opt(string option) => new SimpleBaseBuilder.Options
+    {
+        ResampleCount = 24, Bands = 2, SmoothIterations = 2, BaseWidth = 2, Height = 6,
+        UseBevel = option == "UseBevel", ExtendBaseForHollow = option == "ExtendBaseForHollow", HollowThickness = 1,
+        MinBridgeAngleDeg = option == "MinBridgeAngleDeg" ? 30 : 0, Top2DScale = option == "Top2DScale" ? 1.2 : 1,
+    };
+
+    [Theory]
+    [InlineData("")]
+    [InlineData("UseBevel")]
+    [InlineData("ExtendBaseForHollow")]
+    [InlineData("MinBridgeAngleDeg")]
+    [InlineData("Top2DScale")]
+    public void Build_AppendsCappedBaseToTheSameMesh(string option)
+    {
+        var mesh = TestMeshes.Dome();
+        int scanVerts = mesh.VertexCount;
+        Assert.Same(mesh, SimpleBaseBuilder.Build(mesh, Plane, Vector3d.AxisZ, Opt(option), out int[] bottomRing));
+        BaseChecks.CheckSimple(mesh, scanVerts, bottomRing, option);
+    }
+
+    [Fact]
+    public void BuildToNewMesh_AppendsCappedBase_AndSavesAsStl()
+    {
+        var mesh = TestMeshes.Dome();
+        int scanVerts = mesh.VertexCount;
+        Assert.Same(mesh, SimpleBaseBuilder.BuildToNewMesh(mesh, Plane, Vector3d.AxisZ, Opt(""), out int[] bottomRing));
+        BaseChecks.CheckSimple(mesh, scanVerts, bottomRing, "");
+        BaseChecks.CheckStl(mesh, (m, path) => SimpleBaseBuilder.SaveMeshAsSTL(m, path));
+    }
+
+    [Fact]
+    public void ClosedMesh_HasNoRim_GivesNull()
+    {
+        Assert.Null(SimpleBaseBuilder.Build(TestMeshes.Dome(closed: true), Plane, Vector3d.AxisZ, Opt(""), out int[] ring));
+        Assert.Null(ring);
+        Assert.Null(SimpleBaseBuilder.BuildToNewMesh(TestMeshes.Dome(closed: true), Plane, Vector3d.AxisZ, Opt(""), out ring));
+    }
+}
