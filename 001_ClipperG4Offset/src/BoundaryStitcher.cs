@@ -21,7 +21,7 @@ public static class BoundaryStitcher
         MeshEditor.Append(combined, meshB);
 
         // Find boundary loops
-        var loops = new MeshBoundaryLoops(combined, false);
+        var loops = new MeshBoundaryLoops(combined);
         // With no open boundaries there is nothing to stitch, but the result still gets the same
         // compaction and normals as the full path.
         if (loops.Count == 0)
@@ -248,7 +248,7 @@ public static class BoundaryStitcher
     /// </summary>
     private static void FillSmallHoles(DMesh3 mesh, double maxHoleSize)
     {
-        var loops = new MeshBoundaryLoops(mesh, false);
+        var loops = new MeshBoundaryLoops(mesh);
         if (loops.Count == 0) return;
 
         foreach (var loop in loops.Loops)
