@@ -15,7 +15,7 @@ namespace g4
         public const int InvalidID = -1;
         public const int NonManifoldID = -2;
 
-        public struct EdgeCollapseInfo { public int vKept, vRemoved; }
+        public struct EdgeCollapseInfo { }
         public struct EdgeSplitInfo { public int vNew, tNew0, tNew1; }
 
         // Vertices: position, alive flag, normal (when wanted).
@@ -359,7 +359,7 @@ namespace g4
         /// </summary>
         public MeshResult CollapseEdge(int eid, int vKeep, out EdgeCollapseInfo collapse)
         {
-            collapse = new EdgeCollapseInfo { vKept = InvalidID, vRemoved = InvalidID };
+            collapse = new EdgeCollapseInfo();
             if (!IsEdge(eid)) return MeshResult.Failed_NotAnEdge;
             Index2i ev = edgeV[eid], et = edgeT[eid];
             int a = vKeep == ev.b ? ev.b : ev.a, b = a == ev.a ? ev.b : ev.a;
@@ -388,7 +388,6 @@ namespace g4
             }
             vAlive[b] = false;
             vertices[a] = mid;
-            collapse = new EdgeCollapseInfo { vKept = a, vRemoved = b };
             return MeshResult.Ok;
         }
 

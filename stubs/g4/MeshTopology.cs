@@ -8,14 +8,12 @@ namespace g4
 {
     public class EdgeLoop
     {
-        public DMesh3 Mesh;
         public int[] Vertices;
         public int[] Edges;
-        public bool BoundaryLoop;
 
         public EdgeLoop(DMesh3 mesh, int[] vertices, int[] edges, bool isBoundary)
         {
-            Mesh = mesh; Vertices = vertices; Edges = edges; BoundaryLoop = isBoundary;
+            Vertices = vertices; Edges = edges;
         }
 
         public int VertexCount => Vertices.Length;
@@ -28,7 +26,7 @@ namespace g4
     /// </summary>
     public class MeshBoundaryLoops
     {
-        public DMesh3 Mesh;
+        readonly DMesh3 Mesh;
         public List<EdgeLoop> Loops = new List<EdgeLoop>();
 
         public MeshBoundaryLoops(DMesh3 mesh, bool autoCompute = true)
@@ -39,7 +37,7 @@ namespace g4
 
         public int Count => Loops.Count;
 
-        public bool Compute()
+        void Compute()
         {
             Loops.Clear();
             // Each boundary edge, keyed by the vertex it starts from in its triangle.
@@ -70,7 +68,6 @@ namespace g4
                 }
                 Loops.Add(new EdgeLoop(Mesh, verts.ToArray(), edges.ToArray(), true));
             }
-            return true;
         }
 
         int BoundaryEdgeStart(int e)
@@ -85,7 +82,7 @@ namespace g4
     {
         public struct Component { public int[] Indices; }
 
-        public DMesh3 Mesh;
+        readonly DMesh3 Mesh;
         public List<Component> Components = new List<Component>();
 
         public MeshConnectedComponents(DMesh3 mesh) { Mesh = mesh; }
@@ -119,7 +116,7 @@ namespace g4
 
     public class MeshEditor
     {
-        public DMesh3 Mesh;
+        readonly DMesh3 Mesh;
         public MeshEditor(DMesh3 mesh) { Mesh = mesh; }
 
         public void RemoveTriangles(IEnumerable<int> triangles, bool bRemoveIsolatedVerts)

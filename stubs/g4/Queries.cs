@@ -9,19 +9,18 @@ namespace g4
     /// <summary>The least-squares plane through a point set: Normal is the direction of least spread.</summary>
     public class OrthogonalPlaneFit3
     {
-        public Vector3d Origin;
         public Vector3d Normal;
 
         public OrthogonalPlaneFit3(IEnumerable<Vector3d> points)
         {
             var pts = points.ToList();
-            Origin = Vector3d.Zero;
-            foreach (var p in pts) Origin += p;
-            Origin /= Math.Max(pts.Count, 1);
+            Vector3d origin = Vector3d.Zero;
+            foreach (var p in pts) origin += p;
+            origin /= Math.Max(pts.Count, 1);
             var c = new double[3, 3];
             foreach (var p in pts)
             {
-                Vector3d d = p - Origin;
+                Vector3d d = p - origin;
                 for (int i = 0; i < 3; i++)
                     for (int j = 0; j < 3; j++) c[i, j] += d[i] * d[j];
             }
