@@ -62,9 +62,17 @@ namespace g4
                     int to = ev.a == from ? ev.b : ev.a;
                     verts.Add(from);
                     edges.Add(e);
+                    // Where boundaries touch at a vertex, the sharpest turn closes the smallest loop.
+                    Vector3d dir = (Mesh.GetVertex(to) - Mesh.GetVertex(from)).Normalized;
                     e = DMesh3.InvalidID;
+                    double best = double.MaxValue;
                     if (outgoing.TryGetValue(to, out var next))
-                        foreach (int n in next) if (!used.Contains(n)) { e = n; break; }
+                        foreach (int n in next)
+                        {
+                            Index2i nv = Mesh.GetEdgeV(n);
+                            double turn = dir.Dot((Mesh.GetVertex(nv.a == to ? nv.b : nv.a) - Mesh.GetVertex(to)).Normalized);
+                            if (!used.Contains(n) && turn < best) { best = turn; e = n; }
+                        }
                 }
                 Loops.Add(new EdgeLoop(Mesh, verts.ToArray(), edges.ToArray(), true));
             }
