@@ -120,6 +120,23 @@ public class TextPlaneCutBooleanTests
     }
 
     [Fact]
+    public void Compute_StitchesWhenBoxTopAndPlateAreMeshedDifferently()
+    {
+        // As in MiniLabel, the box's top is meshed on its own, so the cut points along the text
+        // and along the plate's opening mostly differ; the zero-width gaps between them get filled.
+        var op = MakeOp(true);
+        op.BoxMesh = CutMeshes.Extrude(CutMeshes.Grid(-0.61, -0.49, 8, 11, 0.37, PlateZ), PlateZ - 4, PlateZ);
+        Assert.True(op.Compute());
+        CheckParts(op);
+
+        DMesh3 result = op.Result;
+        result.CheckValidity();
+        var loop = Assert.Single(new MeshBoundaryLoops(result).Loops);
+        Assert.All(loop.Vertices.Select(result.GetVertex), p => Assert.True(p.x < -0.5 || p.x > 2.4 || p.y < -0.5 || p.y > 3.3));
+        Assert.Equal(CutMeshes.Area(op.TopTextMesh) + CutMeshes.Area(op.CutPlaneMesh), CutMeshes.Area(result), 6);
+    }
+
+    [Fact]
     public void Compute_WithoutStitching_MatchesTheCutVerticesOfBothParts()
     {
         var op = MakeOp(false);

@@ -62,7 +62,8 @@ namespace g4
                     int to = ev.a == from ? ev.b : ev.a;
                     verts.Add(from);
                     edges.Add(e);
-                    // Where boundaries touch at a vertex, the sharpest turn closes the smallest loop.
+                    // Where boundaries touch at a vertex, the sharpest turn closes the smallest loop
+                    // (back at the start, the first edge counts too: taking it closes this loop).
                     Vector3d dir = (Mesh.GetVertex(to) - Mesh.GetVertex(from)).Normalized;
                     e = DMesh3.InvalidID;
                     double best = double.MaxValue;
@@ -71,7 +72,7 @@ namespace g4
                         {
                             Index2i nv = Mesh.GetEdgeV(n);
                             double turn = dir.Dot((Mesh.GetVertex(nv.a == to ? nv.b : nv.a) - Mesh.GetVertex(to)).Normalized);
-                            if (!used.Contains(n) && turn < best) { best = turn; e = n; }
+                            if ((!used.Contains(n) || n == e0) && turn < best) { best = turn; e = n; }
                         }
                 }
                 Loops.Add(new EdgeLoop(Mesh, verts.ToArray(), edges.ToArray(), true));
