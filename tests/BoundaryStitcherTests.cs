@@ -44,6 +44,23 @@ public class BoundaryStitcherTests
     }
 
     [Fact]
+    public void StitchMeshes_MovesEachSeamVertexForItsClosestPairOnly()
+    {
+        // A's seam gets an extra vertex 0.01 from a corner, so two A vertices pick the same B
+        // corner; only the coincident pair acts and the corner stays where it is.
+        DMesh3 a = Half(1), b = Half(-1);
+        int[] seam = new MeshBoundaryLoops(a).Loops[0].Vertices;
+        Vector3d corner = a.GetVertex(seam[0]);
+        int e = a.FindEdge(seam[0], seam[1]);
+        a.SplitEdge(e, out _, a.GetEdgeV(e).a == seam[0] ? 0.05 : 0.95);
+
+        DMesh3 joined = BoundaryStitcher.StitchMeshes(a, b, 0.01);
+
+        joined.CheckValidity();
+        Assert.Contains(joined.VertexIndices(), v => joined.GetVertex(v).Distance(corner) < 1e-9);
+    }
+
+    [Fact]
     public void StitchMeshes_LeavesClosedOrDistantPartsApartAndRejectsNull()
     {
         Assert.Throws<ArgumentNullException>(() => BoundaryStitcher.StitchMeshes(null, Block()));

@@ -209,8 +209,8 @@ public static class BoundaryStitcher
             int vIdxA = pair.Item1;
             int vIdxB = pair.Item2;
 
-            // Collapsing removes a vertex, so a vertex used once must not be reused in another
-            // pair.
+            // Collapsing removes a vertex and moving shifts it, so a vertex used once must not be
+            // reused in another pair.
             if (usedVertices.Contains(vIdxA) || usedVertices.Contains(vIdxB)) continue;
             if (!mesh.IsVertex(vIdxA) || !mesh.IsVertex(vIdxB)) continue;
 
@@ -222,7 +222,7 @@ public static class BoundaryStitcher
             {
                 // Try to collapse the edge
                 DMesh3.EdgeCollapseInfo collapseInfo;
-                var result = mesh.CollapseEdge(edgeIdx, -1, out collapseInfo);
+                var result = mesh.CollapseEdge(vIdxA, vIdxB, out collapseInfo);
                 if (result == MeshResult.Ok)
                 {
                     usedVertices.Add(vIdxA);
@@ -236,6 +236,8 @@ public static class BoundaryStitcher
                 Vector3d midpoint = (mesh.GetVertex(vIdxA) + mesh.GetVertex(vIdxB)) * 0.5;
                 mesh.SetVertex(vIdxA, midpoint);
                 mesh.SetVertex(vIdxB, midpoint);
+                usedVertices.Add(vIdxA);
+                usedVertices.Add(vIdxB);
             }
         }
 
@@ -272,11 +274,12 @@ public static class BoundaryStitcher
                 var filler = new SimpleHoleFiller(mesh, loop);
                 // Each filled hole receives its own new triangle group.
                 int newGroup = mesh.AllocateTriangleGroup();
-                filler.Fill(newGroup);
+                if (!filler.Fill(newGroup))
+                    throw new InvalidOperationException("SimpleHoleFiller failed");
             }
             catch
             {
-                // If simple hole filling fails, try minimal hole fill
+                // If simple hole filling fails or throws, try minimal hole fill
                 try
                 {
                     var minimalFiller = new MinimalHoleFill(mesh, loop);

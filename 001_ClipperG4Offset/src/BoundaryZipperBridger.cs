@@ -153,7 +153,7 @@ public static class BoundaryZipperBridger
             }
             if (sum<best.score) best=(sum, r, true);
         }
-        return RotateRight(best.rev ? bRev : b, best.rot);
+        return RotateRight(best.rev ? bRev : b, -best.rot);
     }
 
     /// <summary>

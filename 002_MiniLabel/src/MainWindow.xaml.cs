@@ -625,7 +625,12 @@ namespace MiniLabel
                         rc.SetObjectName(importedIds[0], "TextLabel_Engraved");
                     }
                 }
-                // This command sequence runs even when the import did not succeed.
+                else
+                {
+                    MessageBox.Show("Import of the label into the editor failed");
+                    return;
+                }
+                // This command sequence runs only after a successful import.
                 StoredCommands cmds = new StoredCommands();
                 cmds.AppendBeginToolCommand("select");
                 cmds.AppendSelectCommand_All();

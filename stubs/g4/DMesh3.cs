@@ -353,16 +353,18 @@ namespace g4
         }
 
         /// <summary>
-        /// Joins the edge's two ends at its midpoint. Fails where that would change the topology
-        /// (the ends share neighbours other than the edge's opposite vertices, an inner edge joins
-        /// two boundary vertices, or the mesh would lose its last triangles around the edge).
+        /// Joins the edge between vKeep and vRemove at its midpoint, keeping vKeep. Fails where the
+        /// two are not joined by an edge or where the collapse would change the topology (the ends
+        /// share neighbours other than the edge's opposite vertices, an inner edge joins two
+        /// boundary vertices, or the mesh would lose its last triangles around the edge).
         /// </summary>
-        public MeshResult CollapseEdge(int eid, int vKeep, out EdgeCollapseInfo collapse)
+        public MeshResult CollapseEdge(int vKeep, int vRemove, out EdgeCollapseInfo collapse)
         {
             collapse = new EdgeCollapseInfo();
-            if (!IsEdge(eid)) return MeshResult.Failed_NotAnEdge;
-            Index2i ev = edgeV[eid], et = edgeT[eid];
-            int a = vKeep == ev.b ? ev.b : ev.a, b = a == ev.a ? ev.b : ev.a;
+            int eid = FindEdge(vKeep, vRemove);
+            if (eid == InvalidID) return MeshResult.Failed_NotAnEdge;
+            Index2i et = edgeT[eid];
+            int a = vKeep, b = vRemove;
             var opposite = new HashSet<int> { OtherVertex(et.a, a, b) };
             if (et.b != InvalidID) opposite.Add(OtherVertex(et.b, a, b));
             var shared = new HashSet<int>(VtxVerticesItr(a));

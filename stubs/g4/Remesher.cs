@@ -143,7 +143,7 @@ namespace g4
             if (!CollapseKeepsShape(keep, remove, pos)) return;
             var removedEdges = mesh.VtxVerticesItr(remove).Where(n => n != keep)
                 .Select(n => (n, f: cons.EdgeFlags(remove, n))).ToList();
-            if (mesh.CollapseEdge(e, keep, out _) != MeshResult.Ok) return;
+            if (mesh.CollapseEdge(keep, remove, out _) != MeshResult.Ok) return;
             mesh.SetVertex(keep, pos);
             cons.Edges.Remove(MeshConstraints.Key(keep, remove));
             foreach (var (n, f) in removedEdges)

@@ -32,7 +32,7 @@ namespace ClipperG4Offset
                     if (a.Distance(b) < tinyEdge)
                     {
                         DMesh3.EdgeCollapseInfo info;
-                        if (m.CollapseEdge(eid, -1, out info) == MeshResult.Ok) changed = true;
+                        if (m.CollapseEdge(ev.a, ev.b, out info) == MeshResult.Ok) changed = true;
                     }
                 }
                 // Runs at most three passes, stopping early once a pass collapses nothing.
