@@ -38,6 +38,20 @@ public class MeshProcessorTests
         new MeshProcessor().AddExtrudedOffsetWallsOrganized(open, XY, Vector3d.AxisZ, 1, 0.5, 1, 4, 2, 0, 1, capBase: false);
         Assert.Equal(-5, open.CachedBounds.Min.z, 6);
         Assert.Equal(3, new MeshBoundaryLoops(open).Count);
+
+        // A base chamfer offset that collapses the last ring adds no base chamfer ring; the cap
+        // closes the last wall ring.
+        var noChamfer = TestMeshes.Dome(10, 4, 24);
+        new MeshProcessor().AddExtrudedOffsetWallsOrganized(noChamfer, XY, Vector3d.AxisZ, 1, 0.5, 1, 4, 2, -20, 1);
+        Assert.Equal(-5, noChamfer.CachedBounds.Min.z, 6);
+        Assert.Equal(2, new MeshBoundaryLoops(noChamfer).Count);
+        // A model or chamfer offset that collapses the profile adds no walls.
+        foreach (var (model, chamfer) in new[] { (-20.0, 0.5), (1.0, -20.0) })
+        {
+            var collapsed = TestMeshes.Dome(10, 4, 24);
+            new MeshProcessor().AddExtrudedOffsetWallsOrganized(collapsed, XY, Vector3d.AxisZ, model, chamfer, 1, 4, 2, 0.5, 1);
+            Assert.Equal(scanTris, collapsed.TriangleCount);
+        }
     }
 
     [Fact]
@@ -114,6 +128,8 @@ public class MeshProcessorTests
         var lines = File.ReadAllLines(Path.Combine(dir, "box.obj"));
         Assert.Equal(8, lines.Count(l => l.StartsWith("v ")));
         Assert.Equal(12, lines.Count(l => l.StartsWith("f ")));
+        // A folder path that runs through a file cannot be written, and the caller hears of it.
+        Assert.ThrowsAny<IOException>(() => mp.SaveMesh(box, Path.Combine(dir, "box.obj", "box.obj")));
         Directory.Delete(dir, true);
     }
 }

@@ -24,13 +24,17 @@ public class MeshProcessor
     double smoothAlpha = 1.0)
     {
         // --- STEP 0: Extract main boundary loop ---
-        var mainLoop3D = GetMainBoundaryLoop(inputMesh, out nVerts);
+        var mainLoop3D = GetMainBoundaryLoop(inputMesh, out _);
+        if (mainLoop3D == null)
+            return;
 
         // --- STEP 1: Project to 2D and create uniformly sampled base profile ---
         var mainLoop2D = ProjectLoopToPlane(mainLoop3D, plane);
         // A scale of 100000 keeps five decimal places when coordinates are rounded to Clipper's
         // 64-bit integers; 0.123456 becomes 12346 and comes back as 0.12346.
         var baseLoop2D = OffsetLoop2D(mainLoop2D, modelOffset, 100000, nVerts, out var baseFailed);
+        if (baseFailed)
+            return;
         // Smoothing runs after resampling and keeps the point count, so the base ring still lines
         // up index for index with the chamfer ring.
         baseLoop2D = LaplacianSmoothLoop(baseLoop2D, smoothIters, smoothAlpha);
@@ -39,6 +43,8 @@ public class MeshProcessor
 
         // --- STEP 2: Chamfer from base profile ---
         var chamferLoop2D = OffsetLoop2D(baseLoop2D, chamferOffset, 100000, nVerts, out var chamferFailed);
+        if (chamferFailed)
+            return;
         // Clipper may return the offset path in the opposite winding; reversing it keeps index i
         // on both rings on the same side, so the band quads are not twisted.
         chamferLoop2D = ForceWindingMatch(baseLoop2D, chamferLoop2D);
@@ -68,12 +74,12 @@ public class MeshProcessor
             var lastLoop3D = wallLoops.Last().Select(id => inputMesh.GetVertex(id)).ToList();
             var lastLoop2D = ProjectLoopToPlane(lastLoop3D, plane);
             var baseExpanded2D = OffsetLoop2D(lastLoop2D, baseChamferOffset, 100000, nVerts, out var expFailed);
-            baseExpanded2D = ForceWindingMatch(lastLoop2D, baseExpanded2D);
 
             // When the expansion fails, no base chamfer ring is added and the cap closes the last
             // wall ring.
             if (!expFailed)
             {
+                baseExpanded2D = ForceWindingMatch(lastLoop2D, baseExpanded2D);
                 var expanded3D = baseExpanded2D.Select(uv =>
                     (Vector3d)plane.FromPlaneUV((Vector2f)uv) + normal * -(chamferHeight + wallTotalHeight + baseChamferHeight)).ToList();
 
@@ -654,6 +660,7 @@ public class MeshProcessor
         }
         catch
         {
+            throw;
         }
     }
     public (Frame3f, Vector3d) ComputeBestFitPlane(List<Vector3d> points)
