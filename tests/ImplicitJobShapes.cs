@@ -39,6 +39,15 @@ internal static class ImplicitJobShapes
         return m.GetVertex(tri.a).Dot(m.GetVertex(tri.b).Cross(m.GetVertex(tri.c))) / 6;
     });
 
+    /// <summary>Winding number about p: 1 inside a closed outward-facing mesh, -1 inward, 0 outside.</summary>
+    public static double Winding(DMesh3 m, Vector3d p) => m.TriangleIndices().Sum(t =>
+    {
+        Index3i tri = m.GetTriangle(t);
+        Vector3d a = m.GetVertex(tri.a) - p, b = m.GetVertex(tri.b) - p, c = m.GetVertex(tri.c) - p;
+        double la = a.Length, lb = b.Length, lc = c.Length;
+        return Math.Atan2(a.Dot(b.Cross(c)), la * lb * lc + a.Dot(b) * lc + b.Dot(c) * la + c.Dot(a) * lb);
+    }) / (2 * Math.PI);
+
     public static bool IsClosed(DMesh3 m) => m.TriangleCount > 0 && !m.BoundaryEdgeIndices().Any();
 
     public static void AssertBox(AxisAlignedBox3d b, Vector3d min, Vector3d max, double tol)

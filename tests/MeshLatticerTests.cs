@@ -45,15 +45,21 @@ public class MeshLatticerTests
         double hollow = SignedVolume(Core(CoreFillMode.Hollow));
         foreach (LatticeType type in Enum.GetValues(typeof(LatticeType)))
         {
-            // The lattice's cells stay hollow inside the cavity; the walls between them fill.
+            // The struts stay solid inside the cavity; the space between them stays hollow.
             DMesh3 plain = Core(CoreFillMode.Lattice, type);
             DMesh3 crossed = Core(CoreFillMode.Lattice, type, cross: true);
             Assert.True(IsClosed(plain) && IsClosed(crossed));
             Assert.All(plain.VertexIndices(), v => Assert.True(WallDistance(plain.GetVertex(v)) > 0.98));
+            // Posts stand on a grid of 3 from the box's corner (hex rows 2.6 apart, odd ones shifted).
+            double y = type == LatticeType.Hexes ? 0.196 : 1;
+            Assert.Equal(0, Winding(plain, new Vector3d(-2, y, 2)), 2);
+            Assert.Equal(-1, Winding(plain, new Vector3d(-0.5, -0.5, 2)), 2);
             double vp = SignedVolume(plain), vc = SignedVolume(crossed);
-            Assert.InRange(vp, hollow * 0.5, -10);
-            // Cross bars join the cells through the middle of the cavity.
-            Assert.True(vc < vp - 1, $"{type}: {vc} vs {vp}");
+            Assert.InRange(vp, hollow * 0.95, hollow * 0.6);
+            // Cross bars join the posts through the middle of the cavity.
+            Assert.Equal(-1, Winding(plain, new Vector3d(-0.5, y, 0)), 2);
+            Assert.Equal(0, Winding(crossed, new Vector3d(-0.5, y, 0)), 2);
+            Assert.True(vc > vp + 1, $"{type}: {vc} vs {vp}");
         }
 
         // A tilted frame tilts the posts.

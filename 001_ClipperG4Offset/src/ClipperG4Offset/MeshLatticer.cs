@@ -340,8 +340,8 @@ namespace ClipperG4Offset
             return vol / 6.0;
         }
         /// <summary>
-        /// Lattice of vertical cylinders on a grid in frame space. The sign is flipped, so inside
-        /// the struts is positive.
+        /// Lattice of vertical cylinders on a grid in frame space. It is negative inside the struts,
+        /// so the caller carves them out of the cavity and they stay solid.
         /// </summary>
         private class FlippedVerticalCylinderWallImplicit : BoundedImplicitFunction3d
         {
@@ -399,8 +399,9 @@ namespace ClipperG4Offset
                     }
                 }
 
-                // Negated, so the union in the caller treats the struts as the region to subtract.
-                return -minSDF;
+                // Negative inside the struts, so the union in the caller treats them as the region
+                // to subtract.
+                return minSDF;
             }
 
             public AxisAlignedBox3d Bounds() => bounds;
@@ -471,7 +472,7 @@ namespace ClipperG4Offset
                     }
                 }
 
-                return -minSDF;
+                return minSDF;
             }
 
             public AxisAlignedBox3d Bounds() => bounds;
@@ -554,7 +555,7 @@ namespace ClipperG4Offset
                     }
                 }
 
-                return -minSDF;
+                return minSDF;
             }
 
             public AxisAlignedBox3d Bounds() => bounds;
