@@ -81,7 +81,7 @@ public static class PlaneProjectionBlockout
         // The in-plane offset comes from the projected min corner and the out-of-plane part from
         // the center, pushed planeDistance plus 5 beyond it along the direction.
         Vector3d planeOrigin = xAxis * minX + yAxis * minY + 
-                               meshCenter.ProjectToPlane(blockoutDirection, Vector3d.Zero) +
+                               (meshCenter - meshCenter.ProjectToPlane(blockoutDirection, Vector3d.Zero)) +
                                blockoutDirection * (planeDistance + 5.0);
         
         // Cast rays from the plane grid back towards the mesh
