@@ -68,6 +68,8 @@ public class PrintingSupportBlockoutTests
         // Example 8: the three directions sweep three different solids.
         var counts = printed.Split('\n').Where(l => l.Contains("Blockout triangles:")).ToList();
         Assert.Equal(3, counts.Distinct().Count());
+        // Example 10: a row for each of the five thicknesses, all at Example 1's settings.
+        Assert.Equal(5, printed.Split('\n').Count(l => l.Contains($"| {returned[0].TriangleCount,-18} |")));
         Assert.Contains("Recommendation: Use 512/256", printed);
         Assert.Contains("Workflow complete!", printed);
     }

@@ -30,7 +30,8 @@ public class PrintingSupportBlockoutExamples
         // Print statistics
         blockout.PrintStatistics();
 
-        // May be an empty mesh when extraction failed, since ExtractMeshFromSDF never throws.
+        // May be an empty mesh when extraction failed, since ExtractMeshFromSDF throws only when
+        // out of memory.
         DMesh3 blockoutMesh = blockout.BlockoutMesh;
         return blockoutMesh;
     }
@@ -277,8 +278,9 @@ public class PrintingSupportBlockoutExamples
             blockout.Generate();
 
             int triangles = blockout.BlockoutMesh.TriangleCount;
-            // A rough figure in no stated unit; it is computed but never printed.
+            // A rough figure in no stated unit.
             double estimatedMaterial = thickness * triangles / 1000.0;  // Rough estimate
+            Console.WriteLine($"{thickness,-9} | {triangles,-18} | {estimatedMaterial:F2}");
         }
 
         Console.WriteLine("\nRecommendation: Choose thickness balancing strength and material usage");
@@ -309,6 +311,7 @@ public class PrintingSupportBlockoutExamples
             // more would overflow int.
             string memoryEstimate = gridRes * gridRes * gridRes * 8 / 1024 / 1024 + " MB";
             string quality = gridRes == 256 && meshAcc == 128 ? "Good" : (gridRes == 512 && meshAcc == 256 ? "Very Good" : (gridRes == 512 ? "Excellent" : "Unknown"));
+            Console.WriteLine($"{gridRes,-8} | {meshAcc,-8} | {timeRating,-9} | {memoryEstimate,-11} | {quality}");
         }
 
         Console.WriteLine("\nRecommendation: Use 512/256 for most production work");
