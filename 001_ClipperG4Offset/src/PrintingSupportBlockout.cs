@@ -113,13 +113,14 @@ public class PrintingSupportBlockout
                 return result;
             }
         }
-        catch (Exception)
+        catch (Exception e) when (!(e is OutOfMemoryException))
         {
             // MarchingCubes failed, return empty mesh
         }
 
-        // Any failure or empty result yields an empty mesh instead of an exception, so callers
-        // must check TriangleCount.
+        // Any failure but running out of memory (which Generate retries at lower resolution), or
+        // an empty result, yields an empty mesh instead of an exception, so callers must check
+        // TriangleCount.
         return new DMesh3(true, false, false, false);
     }
 

@@ -194,9 +194,9 @@ public class SDFBlockout
     /// </summary>
     private void MergeCoincidentVertices(DMesh3 mesh, double tolerance = 0.0001)
     {
-        // The tolerance argument is not passed to the merger.
         MergeCoincidentEdges merger = new MergeCoincidentEdges(mesh)
         {
+            MergeDistance = tolerance,
             OnlyUniquePairs = false
         };
         merger.Apply();

@@ -158,17 +158,16 @@ namespace ClipperG4Offset
             {
                 var delta = pt - Center;
                 double axisProj = delta.Dot(Axis);
-                // Clamping keeps the nearest axis point within the caps, so points beyond an end
-                // measure from the cap rim.
-                double clampedProj = Math.Max(-Height / 2, Math.Min(Height / 2, axisProj));
-                var axisClosest = Center + Axis * clampedProj;
+                // The nearest point on the axis line, so dist is the distance from the axis; points
+                // beyond an end add the overshoot once, below, and measure from the cap disc.
+                var axisClosest = Center + Axis * axisProj;
                 var dist = (pt - axisClosest).Length;
 
                 double radialDist = dist - Radius;
                 double axialDist = Math.Abs(axisProj) - Height / 2;
 
                 if (axialDist > 0) // outside vertically
-                    return Math.Sqrt(radialDist * radialDist + axialDist * axialDist); // capsule-like outside
+                    return Math.Sqrt(Math.Max(radialDist, 0) * Math.Max(radialDist, 0) + axialDist * axialDist); // distance to the cap disc
                 else
                     return radialDist; // inside or near
             }
