@@ -158,17 +158,16 @@ namespace ClipperG4Offset
             {
                 var delta = pt - Center;
                 double axisProj = delta.Dot(Axis);
-                // Clamping keeps the nearest axis point within the caps, so points beyond an end
-                // measure from the cap rim.
-                double clampedProj = Math.Max(-Height / 2, Math.Min(Height / 2, axisProj));
-                var axisClosest = Center + Axis * clampedProj;
+                // The nearest point on the axis line, so dist is the distance from the axis; points
+                // beyond an end add the overshoot once, below, and measure from the cap disc.
+                var axisClosest = Center + Axis * axisProj;
                 var dist = (pt - axisClosest).Length;
 
                 double radialDist = dist - Radius;
                 double axialDist = Math.Abs(axisProj) - Height / 2;
 
                 if (axialDist > 0) // outside vertically
-                    return Math.Sqrt(radialDist * radialDist + axialDist * axialDist); // capsule-like outside
+                    return Math.Sqrt(Math.Max(radialDist, 0) * Math.Max(radialDist, 0) + axialDist * axialDist); // distance to the cap disc
                 else
                     return radialDist; // inside or near
             }
@@ -340,8 +339,8 @@ namespace ClipperG4Offset
             return vol / 6.0;
         }
         /// <summary>
-        /// Lattice of vertical cylinders on a grid in frame space. The sign is flipped, so inside
-        /// the struts is positive.
+        /// Lattice of vertical cylinders on a grid in frame space. It is negative inside the struts,
+        /// so the caller carves them out of the cavity and they stay solid.
         /// </summary>
         private class FlippedVerticalCylinderWallImplicit : BoundedImplicitFunction3d
         {
@@ -399,8 +398,9 @@ namespace ClipperG4Offset
                     }
                 }
 
-                // Negated, so the union in the caller treats the struts as the region to subtract.
-                return -minSDF;
+                // Negative inside the struts, so the union in the caller treats them as the region
+                // to subtract.
+                return minSDF;
             }
 
             public AxisAlignedBox3d Bounds() => bounds;
@@ -471,7 +471,7 @@ namespace ClipperG4Offset
                     }
                 }
 
-                return -minSDF;
+                return minSDF;
             }
 
             public AxisAlignedBox3d Bounds() => bounds;
@@ -554,7 +554,7 @@ namespace ClipperG4Offset
                     }
                 }
 
-                return -minSDF;
+                return minSDF;
             }
 
             public AxisAlignedBox3d Bounds() => bounds;
