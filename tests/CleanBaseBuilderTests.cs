@@ -17,7 +17,8 @@ public class CleanBaseBuilderTests
     /// <summary>
     /// The base rules (BaseChecks) and each option's effect: the bevel ring, BevelHeight 2 below
     /// the bottom ring, is the lowest and the returned ring; the hollow extension drops the cap
-    /// HollowThickness + 0.5 further; BaseOffset widens the walls by 2 beyond the base's open top.
+    /// HollowThickness + 0.5 further; BaseOffset widens the walls by 2 beyond the base's open top;
+    /// a removed floater's unused ids do not shift the returned ids.
     /// The base triangles are the band triangles: all but the cap (22 triangles on a 24-ring) and
     /// the hollow extension's band.
     /// </summary>
@@ -26,9 +27,10 @@ public class CleanBaseBuilderTests
     [InlineData("UseBevel")]
     [InlineData("ExtendBaseForHollow")]
     [InlineData("BaseOffset")]
+    [InlineData("floaterRemoved")]
     public void Build_AppendsCappedBase_AndReportsBaseTriangles(string option)
     {
-        var mesh = TestMeshes.Dome();
+        var mesh = TestMeshes.Dome(floaterRemoved: option == "floaterRemoved");
         int scanVerts = mesh.VertexCount, scanTris = mesh.TriangleCount;
         Assert.Same(mesh, CleanBaseBuilder.Build(mesh, Plane, Vector3d.AxisZ, Opt(option), out int[] bottomRing, out HashSet<int> baseTris));
         int[] topLoop = BaseChecks.Check(mesh, scanVerts, bottomRing, 24, option == "UseBevel" ? 10 : 8);

@@ -36,6 +36,11 @@ public class SimpleBaseBuilderV2Tests
         Assert.Same(mesh, SimpleBaseBuilderV2.BuildToNewMesh(mesh, Plane, Vector3d.AxisZ, Opt(""), out int[] bottomRing));
         BaseChecks.CheckSimple(mesh, scanVerts, bottomRing, "");
         BaseChecks.CheckStl(mesh, (m, path) => SimpleBaseBuilderV2.SaveMeshAsSTL(m, path));
+
+        // A removed floater's unused ids do not shift the returned ring.
+        mesh = TestMeshes.Dome(floaterRemoved: true);
+        SimpleBaseBuilderV2.BuildToNewMesh(mesh, Plane, Vector3d.AxisZ, Opt(""), out bottomRing);
+        BaseChecks.CheckSimple(mesh, scanVerts, bottomRing, "");
     }
 
     [Fact]

@@ -6,9 +6,10 @@ public static class TestMeshes
 {
     /// <summary>
     /// A dome (half sphere) of the given radius over the XY plane, facing outward, its rim at z = 0.
-    /// With closed, a flat disc closes the rim, so the mesh has no boundary.
+    /// With closed, a flat disc closes the rim, so the mesh has no boundary. With floaterRemoved, a
+    /// stray triangle was added and removed again, leaving unused ids after the dome's.
     /// </summary>
-    public static DMesh3 Dome(double radius = 10, int rings = 4, int slices = 16, bool closed = false)
+    public static DMesh3 Dome(double radius = 10, int rings = 4, int slices = 16, bool closed = false, bool floaterRemoved = false)
     {
         var mesh = new DMesh3();
         int top = mesh.AppendVertex(new Vector3d(0, 0, radius));
@@ -31,6 +32,8 @@ public static class TestMeshes
             int centre = mesh.AppendVertex(Vector3d.Zero);
             for (int s = 0; s < slices; s++) mesh.AppendTriangle(centre, V(rings, s + 1), V(rings, s));
         }
+        if (floaterRemoved)
+            mesh.RemoveTriangle(mesh.AppendTriangle(mesh.AppendVertex(new Vector3d(20, 0, 0)), mesh.AppendVertex(new Vector3d(21, 0, 0)), mesh.AppendVertex(new Vector3d(20, 1, 0))));
         return mesh;
     }
 

@@ -229,8 +229,9 @@ public class CleanBaseBuilder
         MeshNormals.QuickCompute(baseMesh);
 
         // ------------ Append the base mesh into the source mesh ------------
-        int vOrigCount = sourceMesh.VertexCount;
-        int tOrigCount = sourceMesh.TriangleCount;
+        // Appended ids follow the highest id in use, past any gaps left by removals.
+        int vOrigCount = sourceMesh.MaxVertexID;
+        int tOrigCount = sourceMesh.MaxTriangleID;
         
         // Append the base mesh using MeshEditor
         MeshEditor editor = new MeshEditor(sourceMesh);

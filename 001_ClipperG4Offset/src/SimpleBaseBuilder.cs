@@ -663,8 +663,8 @@ public class SimpleBaseBuilder
         // 5) 法向/整理
         MeshNormals.QuickCompute(newMesh);
 
-        // 先記下「加入到 sourceMesh 前」的頂點數，用來校正 NEST 的 ring
-        int ringOffset = sourceMesh.VertexCount;
+        // 先記下「加入到 sourceMesh 前」的下一個頂點 id（移除留下的空號之後），用來校正 NEST 的 ring
+        int ringOffset = sourceMesh.MaxVertexID;
 
         // 6) 把底座 mesh 併入來源 mesh（不幫你解三角形）
         new MeshEditor(sourceMesh).AppendMesh(newMesh);

@@ -389,8 +389,8 @@ public class SimpleBaseBuilderV2
 
         // 8) Append the new geometry to the original mesh
 
-        // We can get the old count of vertices before appending:
-        int oldVertexCount = sourceMesh.VertexCount;
+        // We can get the next vertex id before appending (past any gaps left by removals):
+        int oldVertexCount = sourceMesh.MaxVertexID;
 
         // Triangles from newMesh are appended in the order they were built, so the winding chosen
         // per band survives the merge.
@@ -404,8 +404,7 @@ public class SimpleBaseBuilderV2
             for (int i = 0; i < finalBottomRing.Length; i++)
             {
                 // AppendMesh adds the new vertices after the existing ones, so each ring index is
-                // shifted by the source vertex count. This assumes the source mesh has no gaps in
-                // its vertex ids, since VertexCount then equals the next free id.
+                // shifted by the source mesh's next vertex id.
                 bottomRing[i] = finalBottomRing[i] + oldVertexCount;
             }
         }

@@ -65,8 +65,8 @@ namespace g4
 
         public int VertexCount => vAlive.Count(b => b);
         public int TriangleCount => tAlive.Count(b => b);
-        internal int MaxVertexID => vertices.Count;
-        internal int MaxTriangleID => triangles.Count;
+        public int MaxVertexID => vertices.Count;
+        public int MaxTriangleID => triangles.Count;
 
         public AxisAlignedBox3d CachedBounds
         {
