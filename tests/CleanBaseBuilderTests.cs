@@ -49,6 +49,17 @@ public class CleanBaseBuilderTests
         Assert.Equal(mesh.TriangleCount, other.TriangleCount);
     }
 
+    /// <summary>A small hole at the top of the scan: the base goes under the rim, not the hole.</summary>
+    [Fact]
+    public void ScanWithSmallHole_BaseGoesUnderTheRim()
+    {
+        var mesh = TestMeshes.Dome();
+        mesh.RemoveTriangle(0);
+        int scanVerts = mesh.VertexCount;
+        CleanBaseBuilder.Build(mesh, Plane, Vector3d.AxisZ, Opt(""), out _);
+        Assert.True(BaseChecks.Radius(mesh, scanVerts, -8) > 9);
+    }
+
     [Fact]
     public void ClosedMesh_HasNoRim_GivesNull()
     {

@@ -38,6 +38,17 @@ public class SimpleBaseBuilderTests
         BaseChecks.CheckStl(mesh, (m, path) => SimpleBaseBuilder.SaveMeshAsSTL(m, path));
     }
 
+    /// <summary>A small hole at the top of the scan: the base goes under the rim, not the hole.</summary>
+    [Fact]
+    public void ScanWithSmallHole_BaseGoesUnderTheRim()
+    {
+        var mesh = TestMeshes.Dome();
+        mesh.RemoveTriangle(0);
+        int scanVerts = mesh.VertexCount;
+        SimpleBaseBuilder.Build(mesh, Plane, Vector3d.AxisZ, Opt(""), out _);
+        Assert.True(BaseChecks.Radius(mesh, scanVerts, -6) > 7);
+    }
+
     [Fact]
     public void ClosedMesh_HasNoRim_GivesNull()
     {

@@ -333,8 +333,9 @@ public class CleanBaseBuilder
     {
         var loops = new MeshBoundaryLoops(mesh, true);
         if (loops.Loops.Count == 0) { nVerts = 0; return null; }
-        // Only the first boundary loop is used. Any other holes in the mesh are ignored.
-        var loop = loops.Loops[0];
+        // Only the longest boundary loop is used. Any other holes in the mesh are ignored.
+        var loop = loops.Loops.OrderByDescending(l => l.Vertices.Select((v, i) =>
+            mesh.GetVertex(v).Distance(mesh.GetVertex(l.Vertices[(i + 1) % l.Vertices.Length]))).Sum()).First();
         nVerts = loop.Vertices.Length;
         if (nVerts < 3) return null;
         return loop.Vertices.Select(vId => mesh.GetVertex(vId)).ToList();

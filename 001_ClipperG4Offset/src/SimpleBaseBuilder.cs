@@ -764,8 +764,9 @@ public class SimpleBaseBuilder
             return null;
         }
 
-        // The first loop found is used as the base rim.
-        EdgeLoop largest = loops.Loops[0];
+        // The loop with the longest perimeter is used as the base rim.
+        EdgeLoop largest = loops.Loops.OrderByDescending(l => l.Vertices.Select((v, i) =>
+            mesh.GetVertex(v).Distance(mesh.GetVertex(l.Vertices[(i + 1) % l.Vertices.Length]))).Sum()).First();
         nVerts = largest.Vertices.Length;
         if (nVerts < 3)
             return null;

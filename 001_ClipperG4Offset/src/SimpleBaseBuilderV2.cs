@@ -474,7 +474,7 @@ public class SimpleBaseBuilderV2
     }
 
     /// <summary>
-    /// Finds and returns the first/main boundary loop in the input mesh
+    /// Finds and returns the main (longest) boundary loop in the input mesh
     /// as a 3D point list. Returns null if none found.
     /// </summary>
     private static List<Vector3d> GetMainBoundaryLoop(DMesh3 mesh, out int nVerts)
@@ -486,8 +486,9 @@ public class SimpleBaseBuilderV2
             return null;
         }
 
-        // Only the first loop is used; any other loops, such as inner holes, are ignored.
-        EdgeLoop firstLoop = loops.Loops[0];
+        // Only the longest loop is used; any other loops, such as inner holes, are ignored.
+        EdgeLoop firstLoop = loops.Loops.OrderByDescending(l => l.Vertices.Select((v, i) =>
+            mesh.GetVertex(v).Distance(mesh.GetVertex(l.Vertices[(i + 1) % l.Vertices.Length]))).Sum()).First();
         nVerts = firstLoop.Vertices.Length;
         if (nVerts < 3) return null;
 

@@ -323,8 +323,9 @@ public class SimpleBaseBuilderV3
             return null;
         }
 
-        // Only the first loop reported by MeshBoundaryLoops is used. Any other holes stay open.
-        var mainLoop = boundary.Loops[0]; // assume single hole
+        // Only the longest loop reported by MeshBoundaryLoops is used. Any other holes stay open.
+        var mainLoop = boundary.Loops.OrderByDescending(l => l.Vertices.Select((v, i) =>
+            mesh.GetVertex(v).Distance(mesh.GetVertex(l.Vertices[(i + 1) % l.Vertices.Length]))).Sum()).First();
         
         nVerts = mainLoop.Vertices.Length;
         if (nVerts < 3) return null;
