@@ -80,6 +80,18 @@ public static class BaseChecks
         finally { File.Delete(path); }
     }
 
+    /// <summary>A flat band of the base at height z folds nowhere: all its triangles face up.</summary>
+    public static void CheckFlatFacesUp(DMesh3 mesh, double z)
+    {
+        foreach (int t in mesh.TriangleIndices())
+        {
+            Index3i tri = mesh.GetTriangle(t);
+            Vector3d a = mesh.GetVertex(tri.a), b = mesh.GetVertex(tri.b), c = mesh.GetVertex(tri.c);
+            if (Math.Abs(a.z - z) < 1e-4 && Math.Abs(b.z - z) < 1e-4 && Math.Abs(c.z - z) < 1e-4)
+                Assert.True((b - a).Cross(c - a).z > 0, "flat band folds");
+        }
+    }
+
     /// <summary>The largest distance from the Z axis among base vertices at height z.</summary>
     public static double Radius(DMesh3 mesh, int scanVerts, double z) =>
         Radius(mesh, mesh.VertexIndices().Where(v => v >= scanVerts && Math.Abs(mesh.GetVertex(v).z - z) < 1e-4));

@@ -49,6 +49,19 @@ public class CleanBaseBuilderTests
         Assert.Equal(mesh.TriangleCount, other.TriangleCount);
     }
 
+    /// <summary>
+    /// With BaseOffset on a square rim, each ring of the flat cap top starts beside the rim's
+    /// start, so the cap top folds nowhere.
+    /// </summary>
+    [Fact]
+    public void BaseOffset_SquareRim_CapTopDoesNotFold()
+    {
+        var mesh = TestMeshes.Box(new Vector3d(-10, -10, 0), new Vector3d(10, 10, 5));
+        mesh.RemoveTriangle(0); mesh.RemoveTriangle(1); // open bottom: the rim is the square at z = 0
+        CleanBaseBuilder.Build(mesh, Plane, Vector3d.AxisZ, Opt("BaseOffset"), out _);
+        BaseChecks.CheckFlatFacesUp(mesh, -2);
+    }
+
     /// <summary>A small hole at the top of the scan: the base goes under the rim, not the hole.</summary>
     [Fact]
     public void ScanWithSmallHole_BaseGoesUnderTheRim()

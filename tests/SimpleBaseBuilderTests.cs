@@ -38,6 +38,19 @@ public class SimpleBaseBuilderTests
         BaseChecks.CheckStl(mesh, (m, path) => SimpleBaseBuilder.SaveMeshAsSTL(m, path));
     }
 
+    /// <summary>
+    /// On a square rim the flat band from the top ring in to the restore ring pairs points side
+    /// by side, so it folds nowhere.
+    /// </summary>
+    [Fact]
+    public void SquareRim_RestoreBandDoesNotFold()
+    {
+        var mesh = TestMeshes.Box(new Vector3d(-10, -10, 0), new Vector3d(10, 10, 5));
+        mesh.RemoveTriangle(0); mesh.RemoveTriangle(1); // open bottom: the rim is the square at z = 0
+        SimpleBaseBuilder.Build(mesh, Plane, Vector3d.AxisZ, Opt(""), out _);
+        BaseChecks.CheckFlatFacesUp(mesh, 0);
+    }
+
     /// <summary>A small hole at the top of the scan: the base goes under the rim, not the hole.</summary>
     [Fact]
     public void ScanWithSmallHole_BaseGoesUnderTheRim()

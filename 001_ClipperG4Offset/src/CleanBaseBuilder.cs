@@ -302,7 +302,10 @@ public class CleanBaseBuilder
         if (best == null || best.Count < 3) return loop;
         var raw = best.Select(p => new Vector2d(p.X / SCALE, p.Y / SCALE)).ToList();
         var ordered = EnsureCCW2D(raw);
-        return ResampleLoopToCount(ordered, targetVertexCount);
+        // Clipper picks its own start point, so the result is started at the point nearest
+        // loop[0], which keeps index i of the offset ring beside index i of the input ring.
+        int start = ordered.IndexOf(ordered.OrderBy(p => (p - loop[0]).Length).First());
+        return ResampleLoopToCount(ordered.Skip(start).Concat(ordered.Take(start)).ToList(), targetVertexCount);
     }
 
     // Light Laplacian smoothing to keep corner points and avoid over-cleaning base

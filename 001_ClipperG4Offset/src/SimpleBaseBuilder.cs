@@ -883,6 +883,10 @@ public class SimpleBaseBuilder
 
         // === 5. 轉回 2D List<Vector2d> ===========================
         var result = largest.Select(p => new Vector2d(p.X / 1e5, p.Y / 1e5)).ToList();
+        // Clipper picks its own start point, so the loop is started at the point nearest loop[0],
+        // which keeps index i beside index i of the input ring.
+        int start = result.IndexOf(result.OrderBy(p => (p - loop[0]).Length).First());
+        result = result.Skip(start).Concat(result.Take(start)).ToList();
 
         // 用你現成的 ResampleLoopToCount 維持點數
         result = ResampleLoopToCount(result, Math.Max(3, targetCount));
