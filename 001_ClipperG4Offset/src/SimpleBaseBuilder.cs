@@ -378,7 +378,7 @@ public class SimpleBaseBuilder
         if (sourceMesh == null) return null;
 
         // 先輸出一個新的底座網格（不動原 mesh）
-        DMesh3 newMesh = new DMesh3(true, false, false, false);
+        DMesh3 newMesh = new DMesh3(true, false, false, true);
 
         // 1) 解析來源邊界，投到平面
         List<Vector3d> loop3D = GetMainBoundaryLoop(sourceMesh, out int nVerts);
