@@ -17,7 +17,8 @@ public class CleanBaseBuilderTests
     /// <summary>
     /// The base rules (BaseChecks) and each option's effect: the bevel ring, BevelHeight 2 below
     /// the bottom ring, is the lowest and the returned ring; the hollow extension drops the cap
-    /// HollowThickness + 0.5 further; BaseOffset widens the walls by 2 beyond the base's open top.
+    /// HollowThickness + 0.5 further; BaseOffset widens the walls by 2 beyond the base's open top;
+    /// a removed floater's unused ids do not shift the returned ids.
     /// The base triangles are the band triangles: all but the cap (22 triangles on a 24-ring) and
     /// the hollow extension's band.
     /// </summary>
@@ -26,9 +27,10 @@ public class CleanBaseBuilderTests
     [InlineData("UseBevel")]
     [InlineData("ExtendBaseForHollow")]
     [InlineData("BaseOffset")]
+    [InlineData("floaterRemoved")]
     public void Build_AppendsCappedBase_AndReportsBaseTriangles(string option)
     {
-        var mesh = TestMeshes.Dome();
+        var mesh = TestMeshes.Dome(floaterRemoved: option == "floaterRemoved");
         int scanVerts = mesh.VertexCount, scanTris = mesh.TriangleCount;
         Assert.Same(mesh, CleanBaseBuilder.Build(mesh, Plane, Vector3d.AxisZ, Opt(option), out int[] bottomRing, out HashSet<int> baseTris));
         int[] topLoop = BaseChecks.Check(mesh, scanVerts, bottomRing, 24, option == "UseBevel" ? 10 : 8);
@@ -45,6 +47,30 @@ public class CleanBaseBuilderTests
         CleanBaseBuilder.Build(other, Plane, Vector3d.AxisZ, Opt(option), out int[] ring);
         Assert.Equal(bottomRing, ring);
         Assert.Equal(mesh.TriangleCount, other.TriangleCount);
+    }
+
+    /// <summary>
+    /// With BaseOffset on a square rim, each ring of the flat cap top starts beside the rim's
+    /// start, so the cap top folds nowhere.
+    /// </summary>
+    [Fact]
+    public void BaseOffset_SquareRim_CapTopDoesNotFold()
+    {
+        var mesh = TestMeshes.Box(new Vector3d(-10, -10, 0), new Vector3d(10, 10, 5));
+        mesh.RemoveTriangle(0); mesh.RemoveTriangle(1); // open bottom: the rim is the square at z = 0
+        CleanBaseBuilder.Build(mesh, Plane, Vector3d.AxisZ, Opt("BaseOffset"), out _);
+        BaseChecks.CheckFlatFacesUp(mesh, -2);
+    }
+
+    /// <summary>A small hole at the top of the scan: the base goes under the rim, not the hole.</summary>
+    [Fact]
+    public void ScanWithSmallHole_BaseGoesUnderTheRim()
+    {
+        var mesh = TestMeshes.Dome();
+        mesh.RemoveTriangle(0);
+        int scanVerts = mesh.VertexCount;
+        CleanBaseBuilder.Build(mesh, Plane, Vector3d.AxisZ, Opt(""), out _);
+        Assert.True(BaseChecks.Radius(mesh, scanVerts, -8) > 9);
     }
 
     [Fact]

@@ -36,6 +36,22 @@ public class SimpleBaseBuilderV2Tests
         Assert.Same(mesh, SimpleBaseBuilderV2.BuildToNewMesh(mesh, Plane, Vector3d.AxisZ, Opt(""), out int[] bottomRing));
         BaseChecks.CheckSimple(mesh, scanVerts, bottomRing, "");
         BaseChecks.CheckStl(mesh, (m, path) => SimpleBaseBuilderV2.SaveMeshAsSTL(m, path));
+
+        // A removed floater's unused ids do not shift the returned ring.
+        mesh = TestMeshes.Dome(floaterRemoved: true);
+        SimpleBaseBuilderV2.BuildToNewMesh(mesh, Plane, Vector3d.AxisZ, Opt(""), out bottomRing);
+        BaseChecks.CheckSimple(mesh, scanVerts, bottomRing, "");
+    }
+
+    /// <summary>A small hole at the top of the scan: the base goes under the rim, not the hole.</summary>
+    [Fact]
+    public void ScanWithSmallHole_BaseGoesUnderTheRim()
+    {
+        var mesh = TestMeshes.Dome();
+        mesh.RemoveTriangle(0);
+        int scanVerts = mesh.VertexCount;
+        SimpleBaseBuilderV2.Build(mesh, Plane, Vector3d.AxisZ, Opt(""), out _);
+        Assert.True(BaseChecks.Radius(mesh, scanVerts, -6) > 7);
     }
 
     [Fact]

@@ -229,8 +229,9 @@ public class CleanBaseBuilder
         MeshNormals.QuickCompute(baseMesh);
 
         // ------------ Append the base mesh into the source mesh ------------
-        int vOrigCount = sourceMesh.VertexCount;
-        int tOrigCount = sourceMesh.TriangleCount;
+        // Appended ids follow the highest id in use, past any gaps left by removals.
+        int vOrigCount = sourceMesh.MaxVertexID;
+        int tOrigCount = sourceMesh.MaxTriangleID;
         
         // Append the base mesh using MeshEditor
         MeshEditor editor = new MeshEditor(sourceMesh);
@@ -301,7 +302,10 @@ public class CleanBaseBuilder
         if (best == null || best.Count < 3) return loop;
         var raw = best.Select(p => new Vector2d(p.X / SCALE, p.Y / SCALE)).ToList();
         var ordered = EnsureCCW2D(raw);
-        return ResampleLoopToCount(ordered, targetVertexCount);
+        // Clipper picks its own start point, so the result is started at the point nearest
+        // loop[0], which keeps index i of the offset ring beside index i of the input ring.
+        int start = ordered.IndexOf(ordered.OrderBy(p => (p - loop[0]).Length).First());
+        return ResampleLoopToCount(ordered.Skip(start).Concat(ordered.Take(start)).ToList(), targetVertexCount);
     }
 
     // Light Laplacian smoothing to keep corner points and avoid over-cleaning base
@@ -332,8 +336,9 @@ public class CleanBaseBuilder
     {
         var loops = new MeshBoundaryLoops(mesh, true);
         if (loops.Loops.Count == 0) { nVerts = 0; return null; }
-        // Only the first boundary loop is used. Any other holes in the mesh are ignored.
-        var loop = loops.Loops[0];
+        // Only the longest boundary loop is used. Any other holes in the mesh are ignored.
+        var loop = loops.Loops.OrderByDescending(l => l.Vertices.Select((v, i) =>
+            mesh.GetVertex(v).Distance(mesh.GetVertex(l.Vertices[(i + 1) % l.Vertices.Length]))).Sum()).First();
         nVerts = loop.Vertices.Length;
         if (nVerts < 3) return null;
         return loop.Vertices.Select(vId => mesh.GetVertex(vId)).ToList();

@@ -378,7 +378,7 @@ public class SimpleBaseBuilder
         if (sourceMesh == null) return null;
 
         // 先輸出一個新的底座網格（不動原 mesh）
-        DMesh3 newMesh = new DMesh3(true, false, false, false);
+        DMesh3 newMesh = new DMesh3(true, false, false, true);
 
         // 1) 解析來源邊界，投到平面
         List<Vector3d> loop3D = GetMainBoundaryLoop(sourceMesh, out int nVerts);
@@ -663,8 +663,8 @@ public class SimpleBaseBuilder
         // 5) 法向/整理
         MeshNormals.QuickCompute(newMesh);
 
-        // 先記下「加入到 sourceMesh 前」的頂點數，用來校正 NEST 的 ring
-        int ringOffset = sourceMesh.VertexCount;
+        // 先記下「加入到 sourceMesh 前」的下一個頂點 id（移除留下的空號之後），用來校正 NEST 的 ring
+        int ringOffset = sourceMesh.MaxVertexID;
 
         // 6) 把底座 mesh 併入來源 mesh（不幫你解三角形）
         new MeshEditor(sourceMesh).AppendMesh(newMesh);
@@ -764,8 +764,9 @@ public class SimpleBaseBuilder
             return null;
         }
 
-        // The first loop found is used as the base rim.
-        EdgeLoop largest = loops.Loops[0];
+        // The loop with the longest perimeter is used as the base rim.
+        EdgeLoop largest = loops.Loops.OrderByDescending(l => l.Vertices.Select((v, i) =>
+            mesh.GetVertex(v).Distance(mesh.GetVertex(l.Vertices[(i + 1) % l.Vertices.Length]))).Sum()).First();
         nVerts = largest.Vertices.Length;
         if (nVerts < 3)
             return null;
@@ -882,6 +883,10 @@ public class SimpleBaseBuilder
 
         // === 5. 轉回 2D List<Vector2d> ===========================
         var result = largest.Select(p => new Vector2d(p.X / 1e5, p.Y / 1e5)).ToList();
+        // Clipper picks its own start point, so the loop is started at the point nearest loop[0],
+        // which keeps index i beside index i of the input ring.
+        int start = result.IndexOf(result.OrderBy(p => (p - loop[0]).Length).First());
+        result = result.Skip(start).Concat(result.Take(start)).ToList();
 
         // 用你現成的 ResampleLoopToCount 維持點數
         result = ResampleLoopToCount(result, Math.Max(3, targetCount));

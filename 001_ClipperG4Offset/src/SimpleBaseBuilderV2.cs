@@ -389,8 +389,8 @@ public class SimpleBaseBuilderV2
 
         // 8) Append the new geometry to the original mesh
 
-        // We can get the old count of vertices before appending:
-        int oldVertexCount = sourceMesh.VertexCount;
+        // We can get the next vertex id before appending (past any gaps left by removals):
+        int oldVertexCount = sourceMesh.MaxVertexID;
 
         // Triangles from newMesh are appended in the order they were built, so the winding chosen
         // per band survives the merge.
@@ -404,8 +404,7 @@ public class SimpleBaseBuilderV2
             for (int i = 0; i < finalBottomRing.Length; i++)
             {
                 // AppendMesh adds the new vertices after the existing ones, so each ring index is
-                // shifted by the source vertex count. This assumes the source mesh has no gaps in
-                // its vertex ids, since VertexCount then equals the next free id.
+                // shifted by the source mesh's next vertex id.
                 bottomRing[i] = finalBottomRing[i] + oldVertexCount;
             }
         }
@@ -475,7 +474,7 @@ public class SimpleBaseBuilderV2
     }
 
     /// <summary>
-    /// Finds and returns the first/main boundary loop in the input mesh
+    /// Finds and returns the main (longest) boundary loop in the input mesh
     /// as a 3D point list. Returns null if none found.
     /// </summary>
     private static List<Vector3d> GetMainBoundaryLoop(DMesh3 mesh, out int nVerts)
@@ -487,8 +486,9 @@ public class SimpleBaseBuilderV2
             return null;
         }
 
-        // Only the first loop is used; any other loops, such as inner holes, are ignored.
-        EdgeLoop firstLoop = loops.Loops[0];
+        // Only the longest loop is used; any other loops, such as inner holes, are ignored.
+        EdgeLoop firstLoop = loops.Loops.OrderByDescending(l => l.Vertices.Select((v, i) =>
+            mesh.GetVertex(v).Distance(mesh.GetVertex(l.Vertices[(i + 1) % l.Vertices.Length]))).Sum()).First();
         nVerts = firstLoop.Vertices.Length;
         if (nVerts < 3) return null;
 
