@@ -33,6 +33,12 @@ public class MeshProcessorTests
         Assert.Equal(2, loops.Count);
         Assert.All(loops.Loops, l => Assert.All(l.Vertices, v => Assert.Equal(0, dome.GetVertex(v).z, 6)));
 
+        // A small hole at the scan's top: the walls still hang from the rim.
+        var holed = TestMeshes.Dome(10, 4, 24);
+        holed.RemoveTriangle(0);
+        new MeshProcessor().AddExtrudedOffsetWallsOrganized(holed, XY, Vector3d.AxisZ, 1, 0.5, 1, 4, 2, 0.5, 1, smoothIters: 0);
+        Assert.InRange(holed.CachedBounds.Max.x, 11.8, 12.05);
+
         // Without a base chamfer or cap the last wall ring is the open bottom.
         var open = TestMeshes.Dome(10, 4, 24);
         new MeshProcessor().AddExtrudedOffsetWallsOrganized(open, XY, Vector3d.AxisZ, 1, 0.5, 1, 4, 2, 0, 1, capBase: false);

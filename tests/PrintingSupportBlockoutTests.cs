@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using g4;
 using Xunit;
@@ -44,6 +46,7 @@ public class PrintingSupportBlockoutTests
         // The examples fix their resolutions; a flat input keeps their grids small.
         DMesh3 t = FlatT();
         DMesh3[] returned = null;
+        string stl = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".stl");
         string printed = Captured(() =>
         {
             returned = new[]
@@ -60,7 +63,7 @@ public class PrintingSupportBlockoutTests
             PrintingSupportBlockoutExamples.Example8_MultiOrientationAnalysis(t);
             PrintingSupportBlockoutExamples.Example10_ThicknessComparison(t);
             PrintingSupportBlockoutExamples.Example11_PerformanceComparison(t);
-            PrintingSupportBlockoutExamples.Example12_FullWorkflow(t, "blockout.stl");
+            PrintingSupportBlockoutExamples.Example12_FullWorkflow(t, stl);
             PrintingSupportBlockoutExamples.EstimatePrintStats(t);
         });
 
@@ -72,5 +75,7 @@ public class PrintingSupportBlockoutTests
         Assert.Equal(5, printed.Split('\n').Count(l => l.Contains($"| {returned[0].TriangleCount,-18} |")));
         Assert.Contains("Recommendation: Use 512/256", printed);
         Assert.Contains("Workflow complete!", printed);
+        Assert.True(new FileInfo(stl).Length > 84); // Example 12 wrote its blockout
+        File.Delete(stl);
     }
 }

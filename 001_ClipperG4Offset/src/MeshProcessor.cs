@@ -173,9 +173,9 @@ public class MeshProcessor
             return null;
         }
 
-        // Only the first boundary loop is used; with several holes, which one comes first depends
-        // on MeshBoundaryLoops.
-        var loop = loops.Loops[0];
+        // Only the longest boundary loop is used; any other holes are ignored.
+        var loop = loops.Loops.OrderByDescending(l => l.Vertices.Select((v, i) =>
+            mesh.GetVertex(v).Distance(mesh.GetVertex(l.Vertices[(i + 1) % l.Vertices.Length]))).Sum()).First();
         nVerts = loop.Vertices.Length;
 
         if (nVerts < 3)

@@ -130,11 +130,11 @@ public class PrintingSupportBlockout
     /// </summary>
     private void MergeCoincidentVertices(DMesh3 mesh, double tolerance = 0.0001)
     {
-        // The tolerance argument is not passed to the merger.
         try
         {
             MergeCoincidentEdges merger = new MergeCoincidentEdges(mesh)
             {
+                MergeDistance = tolerance,
                 OnlyUniquePairs = false
             };
             merger.Apply();

@@ -322,7 +322,6 @@ public class PrintingSupportBlockoutExamples
     /// </summary>
     public static void Example12_FullWorkflow(DMesh3 inputMesh, string outputPath)
     {
-        // The mesh is not written; only the intended path is printed.
         Console.WriteLine("=== Example 12: Full Workflow ===\n");
 
         Vector3d printDirection = -Vector3d.AxisZ;
@@ -349,6 +348,7 @@ public class PrintingSupportBlockoutExamples
 
         // Step 4: Export
         Console.WriteLine($"Step 4: Exporting to {outputPath}");
+        StandardMeshWriter.WriteMesh(outputPath, blockoutMesh, WriteOptions.Defaults);
 
         Console.WriteLine("\nWorkflow complete! Ready for 3D printing.");
     }
