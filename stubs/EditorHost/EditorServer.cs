@@ -51,7 +51,7 @@ public class EditorServer : IDisposable
         {
             TcpClient client;
             try { client = listener.AcceptTcpClient(); }
-            catch (Exception e) when (e is SocketException || e is ObjectDisposedException) { return; }
+            catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException) { return; }
             using (client)
             {
                 try
