@@ -4,9 +4,9 @@ using System.Linq;
 using ClipperG4Offset;
 using g4;
 using Xunit;
-using static ImplicitJobShapes;
+using static ImplicitShapes;
 
-// Job 4: MeshLatticer.AddHollowOrLatticeCore on a closed 10 x 10 x 10 box centred on the origin
+// MeshLatticer.AddHollowOrLatticeCore on a closed 10 x 10 x 10 box centred on the origin
 // (so the lattice's cross bars, at local z = 0, run through the cavity), wall 1, lattice spacing 3.
 public class MeshLatticerTests
 {

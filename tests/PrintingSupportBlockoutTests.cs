@@ -3,9 +3,9 @@ using System.IO;
 using System.Linq;
 using g4;
 using Xunit;
-using static ImplicitJobShapes;
+using static ImplicitShapes;
 
-// Job 10: PrintingSupportBlockout and its examples, on a T whose bar overhangs its stem.
+// PrintingSupportBlockout and its examples, on a T whose bar overhangs its stem.
 public class PrintingSupportBlockoutTests
 {
     [Fact]

@@ -1,8 +1,8 @@
 using g4;
 using Xunit;
-using static ImplicitJobShapes;
+using static ImplicitShapes;
 
-// Job 11: SDFBlockout on a T inserted along -Z; its blockout is the 6 x 2 x 5 block under the
+// SDFBlockout on a T inserted along -Z; its blockout is the 6 x 2 x 5 block under the
 // bar. The map has 32 cells across, so the sides sit up to 0.1 out.
 public class SDFBlockoutTests
 {

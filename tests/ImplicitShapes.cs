@@ -3,9 +3,9 @@ using System.IO;
 using System.Linq;
 using g4;
 
-// Small closed meshes and measures for the tests of the implicit-surface jobs (MeshLatticer,
+// Small closed meshes and measures for the tests of the implicit-surface classes (MeshLatticer,
 // PrintingSupportBlockout, SDFBlockout).
-internal static class ImplicitJobShapes
+internal static class ImplicitShapes
 {
     /// <summary>Appends a box of 12 outward-facing triangles; withoutTop leaves the +Z face open.</summary>
     public static DMesh3 AddBox(this DMesh3 m, Vector3d min, Vector3d max, bool withoutTop = false)
