@@ -48,16 +48,16 @@ namespace ClipperG4Offset
                 switch (latticeType)
                 {
                     case LatticeType.Cylinders:
-                        coreLattice = new FlippedVerticalCylinderWallImplicit(bb, latticeSpacing, latticeRadius, latticeFrame, crossCylinderRadius, addCrossCylinders);
+                        coreLattice = new VerticalCylinderWallImplicit(bb, latticeSpacing, latticeRadius, latticeFrame, crossCylinderRadius, addCrossCylinders);
                         break;
                     case LatticeType.Cubes:
-                        coreLattice = new FlippedCubeWallImplicit(bb, latticeSpacing, latticeRadius, latticeFrame, crossCylinderRadius, addCrossCylinders);
+                        coreLattice = new CubeWallImplicit(bb, latticeSpacing, latticeRadius, latticeFrame, crossCylinderRadius, addCrossCylinders);
                         break;
                     case LatticeType.Hexes:
-                        coreLattice = new FlippedHexPrismWallImplicit(bb, latticeSpacing, latticeRadius, latticeFrame, crossCylinderRadius, addCrossCylinders);
+                        coreLattice = new HexPrismWallImplicit(bb, latticeSpacing, latticeRadius, latticeFrame, crossCylinderRadius, addCrossCylinders);
                         break;
                     default:
-                        coreLattice = new FlippedCubeWallImplicit(bb, latticeSpacing, latticeRadius, latticeFrame, crossCylinderRadius, addCrossCylinders);
+                        coreLattice = new CubeWallImplicit(bb, latticeSpacing, latticeRadius, latticeFrame, crossCylinderRadius, addCrossCylinders);
                         break;
                 }
             }
@@ -255,8 +255,8 @@ namespace ClipperG4Offset
 
             foreach (int vid in mesh.VertexIndices())
             {
-                Vector3d vFloat = mesh.GetVertex(vid);
-                Vector3d vLocal = frame.Value.ToFrameP(ref vFloat); // transform to lattice frame
+                Vector3d v = mesh.GetVertex(vid);
+                Vector3d vLocal = frame.Value.ToFrameP(ref v); // transform to lattice frame
 
                 localBounds.Contain(vLocal); // expand if needed
             }
@@ -342,7 +342,7 @@ namespace ClipperG4Offset
         /// Lattice of vertical cylinders on a grid in frame space. It is negative inside the struts,
         /// so the caller carves them out of the cavity and they stay solid.
         /// </summary>
-        private class FlippedVerticalCylinderWallImplicit : BoundedImplicitFunction3d
+        private class VerticalCylinderWallImplicit : BoundedImplicitFunction3d
         {
             private AxisAlignedBox3d bounds;
             private double spacing,
@@ -351,7 +351,7 @@ namespace ClipperG4Offset
 
             double crossCylinderRadius;
             bool addCrossCylinders;
-            public FlippedVerticalCylinderWallImplicit(AxisAlignedBox3d bounds, double spacing, double radius, Frame3f? latticeFrame, double crossCylinderRadius = 0, bool addCrossCylinders = false)
+            public VerticalCylinderWallImplicit(AxisAlignedBox3d bounds, double spacing, double radius, Frame3f? latticeFrame, double crossCylinderRadius = 0, bool addCrossCylinders = false)
             {
                 this.bounds = bounds;
                 this.spacing = spacing;
@@ -409,7 +409,7 @@ namespace ClipperG4Offset
         /// Square posts of half width halfWidth on a grid. max(|dx|, |dy|) is the square's
         /// distance, exact inside and an underestimate near outside corners.
         /// </summary>
-        private class FlippedCubeWallImplicit : BoundedImplicitFunction3d
+        private class CubeWallImplicit : BoundedImplicitFunction3d
         {
             private AxisAlignedBox3d bounds;
             private double spacing,
@@ -420,7 +420,7 @@ namespace ClipperG4Offset
 
             Frame3f? latticeFrame;
             bool addCrossCylinders;
-            public FlippedCubeWallImplicit(AxisAlignedBox3d bounds, double spacing, double halfWidth, Frame3f? latticeFrame, double cylinderRadius = 0, bool addCrossCylinders = false)
+            public CubeWallImplicit(AxisAlignedBox3d bounds, double spacing, double halfWidth, Frame3f? latticeFrame, double cylinderRadius = 0, bool addCrossCylinders = false)
             {
                 this.bounds = bounds;
                 this.spacing = spacing;
@@ -452,15 +452,10 @@ namespace ClipperG4Offset
                         if (addCrossCylinders && cylinderRadius > 0)
                         {
                             // X cylinder component
-                            double dy1 = y;
-                            double dz1 = 0;
-                            double dist1 = Math.Sqrt(Math.Pow(localPt.y - dy1, 2) + Math.Pow(localPt.z - dz1, 2)) - cylinderRadius;
+                            double dist1 = Math.Sqrt(Math.Pow(localPt.y - y, 2) + Math.Pow(localPt.z, 2)) - cylinderRadius;
 
                             // Y cylinder component
-                            double dx2 = x;
-                            double dz2 = 0;
-
-                            double dist2 = Math.Sqrt(Math.Pow(localPt.x - dx2, 2) + Math.Pow(localPt.z - dz2, 2)) - cylinderRadius;
+                            double dist2 = Math.Sqrt(Math.Pow(localPt.x - x, 2) + Math.Pow(localPt.z, 2)) - cylinderRadius;
 
                             dist = Math.Min(dist, Math.Min(dist1, dist2));
                         }
@@ -477,7 +472,7 @@ namespace ClipperG4Offset
             public AxisAlignedBox3d Bounds() => bounds;
         }
 
-        private class FlippedHexPrismWallImplicit : BoundedImplicitFunction3d
+        private class HexPrismWallImplicit : BoundedImplicitFunction3d
         {
             private AxisAlignedBox3d bounds;
             private double spacing,
@@ -487,7 +482,7 @@ namespace ClipperG4Offset
             private double cylinderRadius;
             Frame3f? latticeFrame;
             bool addCrossCylinders;
-            public FlippedHexPrismWallImplicit(AxisAlignedBox3d bounds, double spacing, double hexRadius, Frame3f? latticeFrame, double cylinderRadius = 0, bool addCrossCylinders = false)
+            public HexPrismWallImplicit(AxisAlignedBox3d bounds, double spacing, double hexRadius, Frame3f? latticeFrame, double cylinderRadius = 0, bool addCrossCylinders = false)
             {
                 this.bounds = bounds;
                 this.spacing = spacing;
@@ -536,15 +531,10 @@ namespace ClipperG4Offset
                         if (addCrossCylinders && cylinderRadius > 0)
                         {
                             // X cylinder component
-                            double dy1 = y;
-                            double dz1 = 0;
-                            double dist1 = Math.Sqrt(Math.Pow(localPt.y - dy1, 2) + Math.Pow(localPt.z - dz1, 2)) - cylinderRadius;
+                            double dist1 = Math.Sqrt(Math.Pow(localPt.y - y, 2) + Math.Pow(localPt.z, 2)) - cylinderRadius;
 
                             // Y cylinder component
-                            double dx2 = x + offset;
-                            double dz2 = 0;
-
-                            double dist2 = Math.Sqrt(Math.Pow(localPt.x - dx2, 2) + Math.Pow(localPt.z - dz2, 2)) - cylinderRadius;
+                            double dist2 = Math.Sqrt(Math.Pow(localPt.x - (x + offset), 2) + Math.Pow(localPt.z, 2)) - cylinderRadius;
 
                             dist = Math.Min(dist, Math.Min(dist1, dist2));
                         }
