@@ -218,7 +218,7 @@ public class MeshProcessor
         var largest = result.OrderByDescending(p => Clipper.Area(p)).First();
         var offsetLoop2D = largest.Select(pt => new Vector2d(pt.X / scale, pt.Y / scale)).ToList();
 
-        // ✅ HARD VALIDATION
+        // Validate the offset loop
         if (offsetLoop2D.Count < 3)
         {
             failed = true;
@@ -649,19 +649,12 @@ public class MeshProcessor
 
     public void SaveMesh(DMesh3 mesh, string filePath)
     {
-        try
+        string directory = System.IO.Path.GetDirectoryName(filePath);
+        if (!string.IsNullOrEmpty(directory) && !System.IO.Directory.Exists(directory))
         {
-            string directory = System.IO.Path.GetDirectoryName(filePath);
-            if (!string.IsNullOrEmpty(directory) && !System.IO.Directory.Exists(directory))
-            {
-                System.IO.Directory.CreateDirectory(directory);
-            }
-            g4.StandardMeshWriter.WriteMesh(filePath, mesh, g4.WriteOptions.Defaults);
+            System.IO.Directory.CreateDirectory(directory);
         }
-        catch
-        {
-            throw;
-        }
+        g4.StandardMeshWriter.WriteMesh(filePath, mesh, g4.WriteOptions.Defaults);
     }
     public (Frame3f, Vector3d) ComputeBestFitPlane(List<Vector3d> points)
     {
