@@ -137,8 +137,8 @@ public class SimpleBaseBuilder
         // === 關鍵修正：用最終 footprint2D 當骨幹，後面兩個 loop 都從它生 ===
         if (footprint2D == null || footprint2D.Count < 3) return null;
 
-        // 之後所有 loopB（bottom）皆用 ig 作為骨幹
-        List<Vector3d> ig = footprint2D
+        // 之後所有 loopA（bottom）皆用 footprint3D 作為骨幹
+        List<Vector3d> footprint3D = footprint2D
             .Select(uv => (Vector3d)plane.FromPlaneUV((Vector2f)uv, 2))
             .ToList();
 
@@ -157,7 +157,7 @@ public class SimpleBaseBuilder
             {
                 // 會自行完成「頂點鎖定 + 清自交 + CCW」
                 restore2D = EnsureCCW2D(ResolveSelfIntersections(
-                    VertexLockedOffset2D(footprint2D, -opt.BaseWidth), (footprint2D).Count));
+                    VertexLockedOffset2D(footprint2D, -opt.BaseWidth), footprint2D.Count));
             }
             else
             {
@@ -204,7 +204,7 @@ public class SimpleBaseBuilder
         }
 
         // Bottom（沿 normal 方向往內移動 Height）
-        List<Vector3d> loopA3D = ig   // ← 用 ig，不要再用 base2D 重投影
+        List<Vector3d> loopA3D = footprint3D   // ← 用 footprint3D，不要再用 base2D 重投影
     .Select(p => p - normal * opt.Height)
     .ToList();
 
@@ -224,16 +224,14 @@ public class SimpleBaseBuilder
 
         // When a bevel is used, the bevel ring becomes the lowest ring, and the cap and centroid
         // are taken from it instead.
-        int[] loopA_idx = null;
+        int[] loopBevelIdx = null;
         if (opt.UseBevel && loopBevel3D != null)
-            loopA_idx = AppendVertices(mesh, loopBevel3D);
-        if (loopA_idx != null)
-            allLoops.Add(loopA_idx);
+            loopBevelIdx = AppendVertices(mesh, loopBevel3D);
+        if (loopBevelIdx != null)
+            allLoops.Add(loopBevelIdx);
 
-        // The naming is crossed here: loopB_idx holds the bottom ring loopA3D, and loopBIdx
-        // further down holds the top ring.
-        int[] loopB_idx = AppendVertices(mesh, loopA3D);
-        allLoops.Add(loopB_idx);
+        int[] loopAIdx = AppendVertices(mesh, loopA3D);
+        allLoops.Add(loopAIdx);
 
         // 中間層（Bands >= 2）
         int bands = Math.Max(1, opt.Bands);
@@ -290,7 +288,7 @@ public class SimpleBaseBuilder
         }
 
         // ---- Skin bands ----
-        int[] centroidRing = loopA_idx != null && loopA_idx.Length >= 3 ? loopA_idx : loopB_idx;
+        int[] centroidRing = loopBevelIdx != null && loopBevelIdx.Length >= 3 ? loopBevelIdx : loopAIdx;
 
         LastCapPlaneNormal = normal;
         // The centroid is read before the cap is added, so it averages only the ring vertices.
@@ -319,7 +317,7 @@ public class SimpleBaseBuilder
 
 
         // ---- Bottom cap（依是否需要「延伸 +0.5mm 」決策）----
-        int[] capRingForCap = loopA_idx != null ? loopA_idx : loopB_idx;
+        int[] capRingForCap = loopBevelIdx != null ? loopBevelIdx : loopAIdx;
         // The out ring always reports the original cap ring. Only the face that gets filled moves
         // down to the extended ring.
         int[] bottomRingOut = capRingForCap; // 初始為原本的下底環
@@ -359,7 +357,6 @@ public class SimpleBaseBuilder
         MeshNormals.QuickCompute(mesh);
         WriteOptions opts = WriteOptions.Defaults;
         opts.bWriteBinary = binary;
-        StandardMeshWriter writer = new StandardMeshWriter();
         StandardMeshWriter.WriteFile(filePath, new List<WriteMesh> { new WriteMesh(mesh) }, opts);
     }
 
@@ -410,7 +407,7 @@ public class SimpleBaseBuilder
         if (footprint2D == null || footprint2D.Count < 3) return null;
 
         // === 骨幹：之後所有底層 loop 皆用同一條平面 2D 足跡，避免長度/角點不一致才補骨幹 ===
-        List<Vector3d> ig = footprint2D
+        List<Vector3d> footprint3D = footprint2D
             .Select(uv => (Vector3d)plane.FromPlaneUV((Vector2f)uv, 2))
             .ToList();
 
@@ -427,7 +424,7 @@ public class SimpleBaseBuilder
             {
                 // 會自行完成「頂點鎖定 + 清自交 + CCW」
                 restore2D = EnsureCCW2D(ResolveSelfIntersections(
-                    VertexLockedOffset2D(footprint2D, -opt.BaseWidth), (footprint2D).Count));
+                    VertexLockedOffset2D(footprint2D, -opt.BaseWidth), footprint2D.Count));
             }
             else
             {
@@ -468,7 +465,7 @@ public class SimpleBaseBuilder
         }
 
         // Bottom（沿 normal 方向往內移動 Height）
-        List<Vector3d> loopA3D = ig   // ← 用 ig，不要再用 base2D 重投影
+        List<Vector3d> loopA3D = footprint3D   // ← 用 footprint3D，不要再用 base2D 重投影
     .Select(p => p - normal * opt.Height)
     .ToList();
 
@@ -486,14 +483,14 @@ public class SimpleBaseBuilder
         // -------- Append vertices --------
         List<int[]> allLoops = new List<int[]>();
 
-        int[] loopA_idx = null;
+        int[] loopBevelIdx = null;
         if (opt.UseBevel && loopBevel3D != null)
-            loopA_idx = AppendVertices(newMesh, loopBevel3D);
-        if (loopA_idx != null)
-            allLoops.Add(loopA_idx);
+            loopBevelIdx = AppendVertices(newMesh, loopBevel3D);
+        if (loopBevelIdx != null)
+            allLoops.Add(loopBevelIdx);
 
-        int[] loopB_idx = AppendVertices(newMesh, loopA3D);
-        allLoops.Add(loopB_idx);
+        int[] loopAIdx = AppendVertices(newMesh, loopA3D);
+        allLoops.Add(loopAIdx);
 
         // 中間層（Bands >= 2）
         int bands = Math.Max(1, opt.Bands);
@@ -542,7 +539,7 @@ public class SimpleBaseBuilder
         }
 
         // ---- Skin bands ----
-        int[] centroidRing = loopA_idx != null && loopA_idx.Length >= 3 ? loopA_idx : loopB_idx;
+        int[] centroidRing = loopBevelIdx != null && loopBevelIdx.Length >= 3 ? loopBevelIdx : loopAIdx;
 
         LastCapPlaneNormal = normal;
         LastCapPlaneOrigin = ComputeRingCentroid(newMesh, centroidRing);
@@ -577,7 +574,7 @@ public class SimpleBaseBuilder
 
 
         // ---- Bottom cap（依是否需要「延伸 +0.5mm 」決策）----
-        int[] capRingForCap = loopA_idx != null ? loopA_idx : loopB_idx;
+        int[] capRingForCap = loopBevelIdx != null ? loopBevelIdx : loopAIdx;
         int[] bottomRingOut = capRingForCap; // 初始為原本的下底環
 
         // ---- 標記 restore 附近的三角形群組（供後續重網格）----
