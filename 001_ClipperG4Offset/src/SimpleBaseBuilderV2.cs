@@ -202,7 +202,7 @@ public class SimpleBaseBuilderV2
         int[] finalBottomRing = bevelRing ?? bottomRingStart;
         // The returned bottom ring is the bevel or bottom ring even when a deeper ring is added
         // and capped below.
-        int[] finalRetRing = finalBottomRing;
+        int[] finalCapRing = finalBottomRing;
         bottomRing = finalBottomRing;
 
         // The 0.5 is always added to HollowThickness, so with a thickness of 0 the base still
@@ -217,13 +217,13 @@ public class SimpleBaseBuilderV2
 
             // Bridge current bottom → new deeper bottom so the cap is lower
             BuildBand(mesh, finalBottomRing, deepRing);
-            finalRetRing = deepRing;
+            finalCapRing = deepRing;
         }
 
         if (opt.CapBottom)
         {
             // Now cap the (possibly deeper) bottom
-            CapFlat(mesh, finalRetRing);
+            CapFlat(mesh, finalCapRing);
         }
 
         MeshNormals.QuickCompute(mesh);
@@ -364,7 +364,7 @@ public class SimpleBaseBuilderV2
 
         // ===== CAP THE BOTTOM (optionally extend base deeper when hollow) =====
         int[] finalBottomRing = bevelRing ?? bottomRingStart;
-        int[] finalRetRing = finalBottomRing;
+        int[] finalCapRing = finalBottomRing;
 
         if (opt.ExtrudeCapIfHollow && opt.ExtendBaseForHollow && (opt.HollowThickness + 0.5) > 0.0)
         {
@@ -376,13 +376,13 @@ public class SimpleBaseBuilderV2
 
             // Bridge current bottom → new deeper bottom so the cap is lower
             BuildBand(newMesh, finalBottomRing, deepRing);
-            finalRetRing = deepRing;
+            finalCapRing = deepRing;
         }
 
         if (opt.CapBottom)
         {
             // Now cap the (possibly deeper) bottom
-            CapFlat(newMesh, finalRetRing);
+            CapFlat(newMesh, finalCapRing);
         }
 
         MeshNormals.QuickCompute(newMesh);
@@ -390,7 +390,7 @@ public class SimpleBaseBuilderV2
         // 8) Append the new geometry to the original mesh
 
         // We can get the next vertex id before appending (past any gaps left by removals):
-        int oldVertexCount = sourceMesh.MaxVertexID;
+        int ringOffset = sourceMesh.MaxVertexID;
 
         // Triangles from newMesh are appended in the order they were built, so the winding chosen
         // per band survives the merge.
@@ -405,7 +405,7 @@ public class SimpleBaseBuilderV2
             {
                 // AppendMesh adds the new vertices after the existing ones, so each ring index is
                 // shifted by the source mesh's next vertex id.
-                bottomRing[i] = finalBottomRing[i] + oldVertexCount;
+                bottomRing[i] = finalBottomRing[i] + ringOffset;
             }
         }
 
@@ -487,12 +487,12 @@ public class SimpleBaseBuilderV2
         }
 
         // Only the longest loop is used; any other loops, such as inner holes, are ignored.
-        EdgeLoop firstLoop = loops.Loops.OrderByDescending(l => l.Vertices.Select((v, i) =>
+        EdgeLoop mainLoop = loops.Loops.OrderByDescending(l => l.Vertices.Select((v, i) =>
             mesh.GetVertex(v).Distance(mesh.GetVertex(l.Vertices[(i + 1) % l.Vertices.Length]))).Sum()).First();
-        nVerts = firstLoop.Vertices.Length;
+        nVerts = mainLoop.Vertices.Length;
         if (nVerts < 3) return null;
 
-        var loop3D = firstLoop.Vertices.Select(vId => mesh.GetVertex(vId)).ToList();
+        var loop3D = mainLoop.Vertices.Select(vId => mesh.GetVertex(vId)).ToList();
         return loop3D;
     }
 
@@ -624,25 +624,25 @@ public class SimpleBaseBuilderV2
             return loop;
 
         int n = loop.Count;
-        var orig = new List<Vector2d>(loop);
+        var current = new List<Vector2d>(loop);
 
         for (int i = 0; i < iterations; i++)
         {
             // Every point in one pass reads the previous pass's positions, so the result does not
             // depend on loop order.
-            var newPos = new List<Vector2d>(orig);
+            var newPos = new List<Vector2d>(current);
             for (int k = 0; k < n; k++)
             {
-                var p = orig[k];
-                var left = orig[(k - 1 + n) % n];
-                var right = orig[(k + 1) % n];
+                var p = current[k];
+                var left = current[(k - 1 + n) % n];
+                var right = current[(k + 1) % n];
                 // alpha 0 leaves points in place, and alpha 1 replaces each point with the
                 // midpoint of its neighbours. Each pass also shrinks the loop slightly.
                 newPos[k] = (1 - alpha) * p + (alpha / 2) * (left + right);
             }
-            orig = newPos;
+            current = newPos;
         }
-        return orig;
+        return current;
     }
 
     /// <summary>
@@ -686,11 +686,9 @@ public class SimpleBaseBuilderV2
             var A = loop[segIdx % n];
             var B = loop[(segIdx + 1) % n];
 
-            // Segment segIdx spans cumulativeLengths[segIdx] to [segIdx+1]; despite its name,
-            // segStart holds that segment's end distance, and only the difference is used as
-            // segLen.
-            double segStart = cumulativeLengths[segIdx + 1];
-            double segLen = segStart - cumulativeLengths[segIdx];
+            // Segment segIdx spans cumulativeLengths[segIdx] to [segIdx+1].
+            double segEnd = cumulativeLengths[segIdx + 1];
+            double segLen = segEnd - cumulativeLengths[segIdx];
 
             double ratio = (segLen < 1e-12) ? 0.0 : (tDist - cumulativeLengths[segIdx]) / segLen;
 
