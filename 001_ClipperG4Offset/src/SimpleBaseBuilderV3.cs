@@ -141,10 +141,10 @@ public class SimpleBaseBuilderV3
         var topRing = top2D.Select(uv => (Vector3d)plane.FromPlaneUV((Vector2f)uv, 2) + (normal * topShift))
             .ToList();
 
-        var bottomRing3 = bottom2D.Select(uv => (Vector3d)plane.FromPlaneUV((Vector2f)uv, 2)).ToList();
+        var outline3D = bottom2D.Select(uv => (Vector3d)plane.FromPlaneUV((Vector2f)uv, 2)).ToList();
  
         // New bottom (the tunnel/base floor)
-        var bottom = bottomRing3.Select(p => p - (normal * opt.Height)).ToList();
+        var bottom = outline3D.Select(p => p - (normal * opt.Height)).ToList();
         
         List<Vector3d> bevelPts = null;
         if (opt.UseBevel)
@@ -178,22 +178,22 @@ public class SimpleBaseBuilderV3
         var ringBottom = AppendVertices(sourceMesh, bottom);
         rings.Add(ringBottom);
         
-        // Insert extra bands between circle1 (bottom) and ripple (top)
-        int Bands = Math.Max(1, opt.Bands);
+        // Insert extra bands between bottom and top
+        int bands = Math.Max(1, opt.Bands);
      
-        if (Bands > 1)
+        if (bands > 1)
         {
             // Each middle ring blends the floor ring and the top ring at the same index. With
             // Bands 4 the fractions are 0.25, 0.5 and 0.75, which adds three rings. Bands 1 or
             // less adds none.
-            for (int k = 1; k < Bands; k++)
+            for (int k = 1; k < bands; k++)
             {
-                var s = (double)k / Bands;
+                var s = (double)k / bands;
 
                 var mids = new List<Vector3d>(n);
                 for (int i = 0; i < n; i++)
                 {
-                    // circle1 -> ripple
+                    // bottom -> top
                     var mp = (1 - s) * bottom[i] + s * topRing[i];
                     mids.Add(mp);
                 }
@@ -234,19 +234,19 @@ public class SimpleBaseBuilderV3
             
             double baseExtra = opt.HollowThickness + 0.5;
             
-            var circle2_bottomXYZ_ext = curBottomPts
+            var extendedPts = curBottomPts
                 .Select(p => p - normal * baseExtra) // push bottom of skirt extra down
                 .ToList();
 
             // Create the second skirt band
-            var skirt3 = circle2_bottomXYZ_ext
+            var extendedRing = extendedPts
                 .Select(p => sourceMesh.AppendVertex(p))
                 .ToArray();
             
             // Build the side band between them
-            BuildBand(sourceMesh, ringBevelToBottom, skirt3);
+            BuildBand(sourceMesh, ringBevelToBottom, extendedRing);
 
-            ringForCapDownstream = skirt3;
+            ringForCapDownstream = extendedRing;
         }
 
         if (opt.CapBottom)
@@ -602,7 +602,7 @@ public class SimpleBaseBuilderV3
             int v1 = ring[(i + 1) % n];
 
             int eId = mesh.FindEdge(v0, v1);
-            if (eId == -1)
+            if (eId == DMesh3.InvalidID)
                 throw new Exception(string.Format("Edge not found between {0} and {1}", v0, v1));
 
             edges.Add(eId);
@@ -638,7 +638,6 @@ public class SimpleBaseBuilderV3
         WriteOptions opts = WriteOptions.Defaults;
         opts.bWriteBinary = binary;
 
-        var writer = new StandardMeshWriter();
         StandardMeshWriter.WriteFile(
             filePath,
             new List<WriteMesh>() { new WriteMesh(mesh, "") },
