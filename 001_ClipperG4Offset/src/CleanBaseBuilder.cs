@@ -124,12 +124,12 @@ public class CleanBaseBuilder
         loopIDs.Add(bottomLoopID);
 
         // Interpolated wall rings from bottom loop to inner loop
-        int tightSegments = Math.Max(1, opt.WallBands);
-        for (int t = 1; t < tightSegments; t++)
+        int wallBands = Math.Max(1, opt.WallBands);
+        for (int t = 1; t < wallBands; t++)
         {
             // With WallBands = 8, frac takes the values 1/8 through 7/8. That adds 7 intermediate
             // rings between the bottom and inner rings, giving 8 wall bands.
-            double frac = (double)t / tightSegments;
+            double frac = (double)t / wallBands;
             var ringAtFrac = new List<Vector3d>(segs);
             for (int i = 0; i < segs; i++)
             {
@@ -152,7 +152,7 @@ public class CleanBaseBuilder
             capTopLoopID = loopIDs.Count - 1; // inner ring
 
             // Add intermediate band segments on cap top, from inner loop to outer loop
-            int capTopBands = Math.Max(1, 3);
+            int capTopBands = 3;
             for (int t = 1; t < capTopBands; t++)
             {
                 // With 3 bands, intermediate rings sit at 1/3 and 2/3 of the way from the inner
@@ -198,19 +198,19 @@ public class CleanBaseBuilder
         // Record count before any extension or cap triangles are added.
         int outerWallTriEnd = baseMesh.TriangleCount;
 
-        int[] capRingAfterExtend = bottomCapRing;
-        int[] capRing = capRingAfterExtend;
+        int[] capRingBeforeExtend = bottomCapRing;
+        int[] capRing = capRingBeforeExtend;
         // Both flags must be set. With HollowThickness = 1.5, the ring is pushed 2.0 further along
         // the negative normal.
         if (opt.ExtrudeCapIfHollow && opt.ExtendBaseForHollow && opt.HollowThickness + 0.5 > 0)
         {
             double hollowExtension = opt.HollowThickness + 0.5;
-            var extendedLoop = capRingAfterExtend
+            var extendedLoop = capRingBeforeExtend
                 .Select(id => baseMesh.GetVertex(id))
                 .Select(p => p - normal * hollowExtension)
                 .ToList();
             int[] extLoopID = AppendVertices(baseMesh, extendedLoop);
-            BuildBand(baseMesh, capRingAfterExtend, extLoopID);
+            BuildBand(baseMesh, capRingBeforeExtend, extLoopID);
             capRing = extLoopID;
         }
 
@@ -230,30 +230,30 @@ public class CleanBaseBuilder
 
         // ------------ Append the base mesh into the source mesh ------------
         // Appended ids follow the highest id in use, past any gaps left by removals.
-        int vOrigCount = sourceMesh.MaxVertexID;
-        int tOrigCount = sourceMesh.MaxTriangleID;
+        int vertexIdOffset = sourceMesh.MaxVertexID;
+        int triangleIdOffset = sourceMesh.MaxTriangleID;
         
         // Append the base mesh using MeshEditor
         MeshEditor editor = new MeshEditor(sourceMesh);
         editor.AppendMesh(baseMesh);
 
-        // Remap baseTriangles indices: base mesh triangles now start at tOrigCount in sourceMesh
+        // Remap baseTriangles indices: base mesh triangles now start at triangleIdOffset in sourceMesh
         var adjustedTris = new HashSet<int>();
         foreach (int tIdx in baseTriangles)
-            adjustedTris.Add(tIdx + tOrigCount);
+            adjustedTris.Add(tIdx + triangleIdOffset);
         baseTriangles = adjustedTris;
 
 
         // Remap cap ring indices to source mesh indices
-        if (capRingAfterExtend != null && capRingAfterExtend.Length > 0)
+        if (capRingBeforeExtend != null && capRingBeforeExtend.Length > 0)
         {
             // This reports the ring from before the hollow extension, so when an extension was
             // added, bottomRing is not the ring that was capped.
-            bottomRing = new int[capRingAfterExtend.Length];
-            for (int i = 0; i < capRingAfterExtend.Length; i++)
+            bottomRing = new int[capRingBeforeExtend.Length];
+            for (int i = 0; i < capRingBeforeExtend.Length; i++)
             {
                 // The base mesh vertices start after original vertices
-                bottomRing[i] = capRingAfterExtend[i] + vOrigCount;
+                bottomRing[i] = capRingBeforeExtend[i] + vertexIdOffset;
             }
         }
 
@@ -289,12 +289,12 @@ public class CleanBaseBuilder
         var path = new Path64(loop.Count);
         foreach (var p in loop) path.Add(new Point64((long)Math.Round(p.x * SCALE), (long)Math.Round(p.y * SCALE)));
         // The miter limit is 2.0. Round joins are requested, so corners become arcs.
-        var sol = new ClipperOffset(2.0, 0, false, false);
-        sol.AddPath(path, JoinType.Round, EndType.Polygon);
+        var offsetter = new ClipperOffset(2.0, 0, false, false);
+        offsetter.AddPath(path, JoinType.Round, EndType.Polygon);
         var outPaths = new Paths64();
         // In Clipper, a positive delta grows the polygon and a negative delta shrinks it. A shrink
         // past the polygon's size yields no paths, and the input loop is then returned unchanged.
-        sol.Execute(offset * SCALE, outPaths);
+        offsetter.Execute(offset * SCALE, outPaths);
         if (outPaths.Count == 0) return loop;
         // An offset can split one polygon into several. Only the one with the largest area
         // survives.
@@ -531,7 +531,7 @@ public class CleanBaseBuilder
 
         // The threshold is the double machine epsilon, which guards against normalizing a
         // near-zero vector.
-        alignNormal.Normalize(2.220446049250313e-16);
+        alignNormal.Normalize(MathUtil.Epsilon);
 
         // Evaluate both triangulations against the desired normal direction
         double scoreDiagA = 0, scoreDiagB = 0;
