@@ -217,7 +217,7 @@ namespace MiniLabel
             MessageBox.Show($"Label text: {labelText}\nFont: {((FontFamily)comboBoxFont.SelectedItem).Source}\n" +
                 $"Engraved: {BtEngraved.IsChecked ?? false}", 
                 "Preview");
-                engraved_Label();            
+                BuildLabel();            
         }
         /// <summary>
         /// Writes an OBJ file, overwriting any existing file at the path.
@@ -423,7 +423,7 @@ namespace MiniLabel
             return outMesh;
         }
 
-        private void engraved_Label()
+        private void BuildLabel()
         {
             // 1. Verify connection
             bool isEngraved = BtEngraved?.IsChecked ?? false;
@@ -462,10 +462,10 @@ namespace MiniLabel
             meshMaterial.Children.Add(new DiffuseMaterial(new SolidColorBrush(Colors.DarkViolet)));
             meshMaterial.Children.Add(new SpecularMaterial(new SolidColorBrush(Colors.White), 100));
 
-            Model3DGroup mathGroup = new Model3DGroup();
+            Model3DGroup modelGroup = new Model3DGroup();
             GeometryModel3D model = new GeometryModel3D(textGeometry, meshMaterial);
             model.BackMaterial = meshMaterial;
-            mathGroup.Children.Add(model);
+            modelGroup.Children.Add(model);
 
             Rect3D bounds = model.Bounds;
             double midZ = bounds.Location.Z + (bounds.SizeZ / 2);
@@ -480,26 +480,24 @@ namespace MiniLabel
             double cutMargin = 0.5;
             double cutSizeX = cutH + cutMargin;
             double cutSizeY = cutW + cutMargin;
-            double centerZ = midZ;
 
             var builder = new MeshBuilder();
-            double z = centerZ;
             // The plate lies flat at the text's mid height, so the text straddles it.
-            Point3D a0 = new Point3D(midX - cutSizeX / 2, midY - cutSizeY / 2, z);
-            Point3D b0 = new Point3D(midX + cutSizeX / 2, midY - cutSizeY / 2, z);
-            Point3D c0 = new Point3D(midX + cutSizeX / 2, midY + cutSizeY / 2, z);
-            Point3D d0 = new Point3D(midX - cutSizeX / 2, midY + cutSizeY / 2, z);
+            Point3D a0 = new Point3D(midX - cutSizeX / 2, midY - cutSizeY / 2, midZ);
+            Point3D b0 = new Point3D(midX + cutSizeX / 2, midY - cutSizeY / 2, midZ);
+            Point3D c0 = new Point3D(midX + cutSizeX / 2, midY + cutSizeY / 2, midZ);
+            Point3D d0 = new Point3D(midX - cutSizeX / 2, midY + cutSizeY / 2, midZ);
             builder.AddQuad(a0, b0, c0, d0);
-            MeshGeometry3D boxGeometry = builder.ToMesh(false);
+            MeshGeometry3D planeGeometry = builder.ToMesh(false);
 
-            mathGroup.Children.Add(new GeometryModel3D(boxGeometry,
+            modelGroup.Children.Add(new GeometryModel3D(planeGeometry,
                 new DiffuseMaterial(new SolidColorBrush(Colors.LightGray))));
 
             // The box runs downward from the plate plane by the text depth plus 2. With text depth
             // 2 the box is 4 deep.
             double zThickness = bounds.SizeZ + 2;
-            double zTop = centerZ;
-            double zBottom = centerZ - zThickness;
+            double zTop = midZ;
+            double zBottom = midZ - zThickness;
             Point3DCollection positions = new Point3DCollection
             {
                 new Point3D(a0.X, a0.Y, zBottom), new Point3D(b0.X, b0.Y, zBottom),
@@ -527,29 +525,29 @@ namespace MiniLabel
                 Normals = new Vector3DCollection()
             };
 
-            mathGroup.Children.Add(new GeometryModel3D(extrudedBox,
+            modelGroup.Children.Add(new GeometryModel3D(extrudedBox,
                 new DiffuseMaterial(new SolidColorBrush(Colors.LightBlue)))
                 { BackMaterial = new DiffuseMaterial(new SolidColorBrush(Colors.LightBlue)) });
 
-            ModelVisual3D visual = new ModelVisual3D { Content = mathGroup };
+            ModelVisual3D visual = new ModelVisual3D { Content = modelGroup };
             helixViewport.Children.Add(visual);
 
-            g4.DMesh3 mesh1 = TransferMeshGeometry3DToDMesh3(boxGeometry);
-            var remeshMesh1 = remesh_constraints_fixedverts(mesh1, 0.3);
-            g4.DMesh3 mesh2 = TransferMeshGeometry3DToDMesh3(extrudedBox);
+            g4.DMesh3 planeMesh = TransferMeshGeometry3DToDMesh3(planeGeometry);
+            var remeshedPlane = remesh_constraints_fixedverts(planeMesh, 0.3);
+            g4.DMesh3 boxMesh = TransferMeshGeometry3DToDMesh3(extrudedBox);
             // Only the box is welded and repaired before remeshing. The plate and text go straight
             // to the remesher.
-            var remeshMesh2 = remesh_constraints_fixedverts(CleanAndRepair(mesh2, 1e-6), 0.3);
-            g4.DMesh3 mesh3 = TransferMeshGeometry3DToDMesh3(textGeometry);
-            var remeshMesh3 = remesh_constraints_fixedverts(mesh3, 0.3);
+            var remeshedBox = remesh_constraints_fixedverts(CleanAndRepair(boxMesh, 1e-6), 0.3);
+            g4.DMesh3 textMesh = TransferMeshGeometry3DToDMesh3(textGeometry);
+            var remeshedText = remesh_constraints_fixedverts(textMesh, 0.3);
             try
             {
                 var op = new TextPlaneCutBoolean();
 
                 op.UseEdgeStitching = true;
-                op.TextMesh = remeshMesh3;
-                op.BoxMesh = remeshMesh2;
-                op.PlaneMesh = remeshMesh1;
+                op.TextMesh = remeshedText;
+                op.BoxMesh = remeshedBox;
+                op.PlaneMesh = remeshedPlane;
 
                 // This is the snapping tolerance for the boolean, ten times the 1e-6 weld
                 // tolerance used on the box.
@@ -570,10 +568,10 @@ namespace MiniLabel
                 keep.CheckValidity();
 
                 // Calculate mirroring plane
-                var bounds1 = keep.CachedBounds;
+                var resultBounds = keep.CachedBounds;
                 // The mirror plane is horizontal through the result's vertical middle, so the
                 // mirrored part stays at the same height range.
-                double planeZ = (bounds1.Min.z + bounds1.Max.z) / 2.0;
+                double planeZ = (resultBounds.Min.z + resultBounds.Max.z) / 2.0;
                 g4.Vector3d planeOrigin = new g4.Vector3d(0.0, 0.0, planeZ);
                 g4.Vector3d planeNormal = new g4.Vector3d(0.0, 0.0, 1.0);
                 if (isEngraved)
