@@ -66,8 +66,8 @@ namespace ClipperG4Offset
                     Index2i ev = mesh.GetEdgeV(eid);
 
                     //want to keep them along the cylindrical edge, so I added this vertex fix. 
-                    int useSetID1 = mesh.GetVertex(ev[0]).y > (bounds.Center).y ? 1 : 2;
-                    int useSetID2 = mesh.GetVertex(ev[1]).y > (bounds.Center).y ? 1 : 2;
+                    int useSetID1 = mesh.GetVertex(ev[0]).y > bounds.Center.y ? 1 : 2;
+                    int useSetID2 = mesh.GetVertex(ev[1]).y > bounds.Center.y ? 1 : 2;
 
                     cons.SetOrUpdateVertexConstraint(ev[0], new VertexConstraint(true, useSetID1));
                     cons.SetOrUpdateVertexConstraint(ev[1], new VertexConstraint(true, useSetID2));
